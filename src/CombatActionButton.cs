@@ -186,7 +186,7 @@ public class CombatActionButton : MonoBehaviour {
                     m_strbDescription.Append(str);
                 }
                 break;
-            case MCommand.Op.DISALLOWSKILL: case MCommand.Op.SUPERDISABLESKILL: {
+            case MCommand.Op.DISABLESKILL: case MCommand.Op.SUPERDISABLESKILL: {
                 if (!m_fDisallowedByScript && m_strbDescription != null) {
                     if (m_strbDescription.Length > 0) {
                         m_strbDescription.Append("\n");
@@ -287,7 +287,7 @@ public class CombatActionButton : MonoBehaviour {
     public bool forceDisabled {get; set;} = false;
     /// <summary>
     /// An enabled button can still be disallowed by its last script run, for example through
-    /// DISALLOWSKILL, which greys nothing out.
+    /// DISABLESKILL, which greys nothing out.
     /// </summary>
     public bool isAllowed {get {return (isEnabled && !m_fDisallowedByScript);}}
 

@@ -1001,7 +1001,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 			// Sorting is added only when the prefab does not bring its own DepthSortingElement.
 			if (m_gobjVisual.GetComponentInChildren<DepthSortingElement>() == null)
 				{
-				DepthSortingElement.DepthGroup depthGroup = (isFloorDecal ? DepthSortingElement.DepthGroup.FloorEffects : (isBackWall ? DepthSortingElement.DepthGroup.IdleSprites : DepthSortingElement.DepthGroup.RoomProps));
+				DepthSortingElement.DepthGroup depthGroup = (isFloorDecal ? DepthSortingElement.DepthGroup.FloorElements : (isBackWall ? DepthSortingElement.DepthGroup.BackWallElements : DepthSortingElement.DepthGroup.Elements));
 				DepthSortingElement ds = m_gobjVisual.AddComponent<DepthSortingElement>();
 				ds.depthGroup = depthGroup;
 				ds.retainZ = true;

@@ -193,6 +193,7 @@ public static class ExtensionMethods
 		LogMissingParameter(animator, strName, AnimatorControllerParameterType.Int);
 	}
 
+	public static RectTransform	AsRectTransform(this Transform xfm) { return xfm as RectTransform; }
 	/// <summary>
 	/// Lower-left and upper-right corners of the rect, in world space. Example: pivot (0.5,0.5) and
 	/// size 100x50 give local (-50,-25) and (50,25) before TransformPoint. Under rotation or

@@ -37,7 +37,7 @@ public class InventoryPopup : Dialog
         }
         // A dialog with no options gets an OK button so it can always be closed.
         if (!hasOptions) {
-            AddButton(optionPrefab, "ok", () => { ForceUntrigger(); }, "OK");
+            AddButton(optionPrefab, "ok", () => { ForceUntrigger(); }, "OK", null, false);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using NarrativeEngine = RaldaVan.NarrativeEngine;
 
 /// <summary>
 /// Forwards its script string to onClick when the attached Button is pressed; the Button must be on

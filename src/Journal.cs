@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using NarrativeEngine = RaldaVan.NarrativeEngine;
 
 /// <summary>
 /// Runs the "journal" script once on Start and adds one text row per SAY command.

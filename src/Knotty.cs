@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using NarrativeEngine = RaldaVan.NarrativeEngine;
 
 /// <summary>
 /// Gives a dialog corner a random sprite and one of four quarter-turn rotations; runs in the editor

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using NarrativeEngine = RaldaVan.NarrativeEngine;
 
 /// <summary>
 /// Invisible graphic used only as a hover area that shows the tooltip for href.

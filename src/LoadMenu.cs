@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using NarrativeEngine = RaldaVan.NarrativeEngine;
 
 /// <summary>
 /// Save picker: lists save files, moves a highlight with the UI keys, selects, deletes, and scrolls

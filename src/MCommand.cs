@@ -224,6 +224,7 @@ public class MCommand
 		LOSESOUND,	// [losesound(name)] Defines the sound played when you lose a fight or other situation
 
 		STATESHARE,	// [stateshare(source,prefix,dest)]
+		MOVEP, MOVEPTOTARGET, MOVEPBYAREACIRCLE, MOVEPBYAREARECT, MOVEPHOME, ANIMATEP, ANIMATEELEMENT,	// named by ScriptQueue only; no handler runs them
 	}
 
 	private const bool LEVEL_ONE_SKILL_PER_ADDXP = true;
@@ -1132,7 +1133,7 @@ public class MCommand
 					{
 						// Three-way value: no third arg leaves the equip choice to AddItem;
 						// otherwise the arg decides yes or no.
-						TFN fEquip = argCount > 2 ? (FArg(2) ? TFN.tru : TFN.fal) : TFN.non;
+						TFN fEquip = argCount > 2 ? (FArg(2) ? TFN.True : TFN.False) : TFN.Nil;
 						if(ModelManager.IsItem(itemID))
 						{
 							invidLastAdded = MPlayer.instance.AddItem(itemID, cItem, fEquip);

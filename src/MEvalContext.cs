@@ -1421,11 +1421,11 @@ public class MEvalContext
 				// for the "aside" command we need a fresh new context; "queue" keeps this one.
 				MEvalContext ectxNew = (cmd.op == MCommand.Op.ASIDE ? CloneAside() : this);
 
-				// A positive delay goes first as a wait command built on MAX_VALUE, so the block's
+				// A positive delay goes first as a wait command built on DELAY, so the block's
 				// commands run after it.
 				if (cmd.argCount > 0 && cmd.DtArg(0) > 0)
 				{
-					MCommand cmdWait = new MCommand(MCommand.Op.MAX_VALUE);
+					MCommand cmdWait = new MCommand(MCommand.Op.DELAY);
 					cmdWait.AddArg(cmd.StrArg(0));
 
 					ScriptQueue.StartOrAppendQueue(cmdWait, ectxNew);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Debug log kept as a lazily created singleton. It holds the log lines, the bad keys and IDs

@@ -801,7 +801,7 @@ public class MPlayer : MData
 	/// Returns the invid of the merged or last created entry, or 0 when cItem is below 1 or the
 	/// item is null.
 	/// </summary>
-	public int AddItem(MItem item, int cItem, TFN tfnEquip)
+	public int AddItem(MItem item, int cItem, TFN tfnEquip = TFN.Nil)
 	{
 		if (cItem < 1)
 		{

@@ -103,7 +103,7 @@ public class MSkill : MData {
 	/// <summary>
 	/// Level enchantments override skill data only when the key exists there.
 	/// </summary>
-	public bool GetBoolAtLevel(int nLevel, string strKey, bool fDefault, bool fWarnIfMissing) {
+	public bool GetBoolAtLevel(int nLevel, string strKey, bool fDefault, bool fWarnIfMissing = false) {
 		MLevel m = Level(nLevel);
 		if ((m != null) && (m.enchantments != null) && (m.enchantments.HasKey(strKey))) {
 			return m.enchantments.GetBool(strKey, fDefault, true);
@@ -119,7 +119,7 @@ public class MSkill : MData {
 		return GetInt(strKey, nDefault, fWarnIfMissing);
 	}
 
-	public string GetStringAtLevel(int nLevel, string strKey, string strDefault, bool fWarnIfMissing) {
+	public string GetStringAtLevel(int nLevel, string strKey, string strDefault = null, bool fWarnIfMissing = false) {
 		MLevel m = Level(nLevel);
 		if ((m != null) && (m.enchantments != null)) {
 			// Any non-null result wins, so a non-null strDefault keeps the skill-level value from
@@ -185,7 +185,7 @@ public class MSkill : MData {
 	/// Sections are name, level, description, enchantments and blue text, each separated by a blank
 	/// line; the whole string then goes through MadlibString.
 	/// </summary>
-	public string StrTooltipAtLevel(int nLevel, bool fShowLevel) {
+	public string StrTooltipAtLevel(int nLevel, bool fLevelBenefitShown = false) {
 		StringBuilder sb = new StringBuilder();
 		string name = GetStringAtLevel(nLevel, "name", null, false);
 		if (!string.IsNullOrEmpty(name)) {
@@ -193,7 +193,7 @@ public class MSkill : MData {
 			sb.Append(name);
 			sb.Append("</b>");
 		}
-		if (fShowLevel) {
+		if (fLevelBenefitShown) {
 			if (sb.Length > 0) {
 				sb.Append('\n');
 			}

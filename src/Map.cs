@@ -97,8 +97,8 @@ public class Map : MonoBehaviour {
 
             micon.sprite = SpriteLoader.SpriteForName(node.icon, 200f);
 
-            var nX = node.x;
-            var nY = node.y;
+            float nX = node.x;
+            float nY = node.y;
             if (micon.sprite != null) {
                 // Shifts by half the sprite width so node.x marks the icon's left edge.
                 nX += micon.sprite.rect.width * 0.5f;

@@ -129,7 +129,7 @@ public class OverlayButtonPanel : MonoBehaviour
             {
                 // The link text holds a format placeholder that is filled with the button's hotkey
                 // name.
-                link.href = string.Format(link.href, btn.hotkey.Keycode().Str());
+                link.href = string.Format(link.href, KeyMapping.Keycode(btn.hotkey).Str());
             }
         }
 

@@ -157,7 +157,7 @@ public class ScriptContext : System.IDisposable {
     DebugConstruct();
   }
 
-  public ScriptContext(string strScript, MData dataContext, MWaa waa, MData obj, bool fReloadWaaAfter) {
+  public ScriptContext(string strScript, MData dataContext, MWaa waa = null, MData obj = null, bool fReloadWaaAfter = false) {
     Init(strScript, null, dataContext, waa, obj, fReloadWaaAfter);
     DebugConstruct();
   }
@@ -179,7 +179,7 @@ public class ScriptContext : System.IDisposable {
   /// 
   /// </summary>
   /// <param name="ectx"></param>
-  public static void EnsureContextNamespaces(MEvalContext ectx, MWaa waa, MData obj) {    
+  public static void EnsureContextNamespaces(MEvalContext ectx, MWaa waa = null, MData obj = null) {    
     ectx.EnsureNamespace("dialog_state");
     ectx.GetNamespace("dialog_state").SetInt("numoptions", 0);
     ectx.GetNamespace("dialog_state").SetInt("sizeofrandom", 0);

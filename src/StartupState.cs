@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Boot sequence run one step per frame: SetState does each step's one-time work on entry, OnUpdate

@@ -193,7 +193,7 @@ public class UILighting : Graphic {
 
                     /* Construct a quadliteral for the light contribution */
                     Rect rectAtlasUvs = light.textureRect;
-                    Texture2D texture = light.texture;
+                    Texture texture = light.texture;
                     Single alphaLight = light.alpha;
 
                     Material matCur;

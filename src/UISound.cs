@@ -1,0 +1,25 @@
+/// <summary>
+/// Interface sounds, named in upper case by the "uisounds" bucket, which gives each its sound. NIL
+/// plays nothing.
+/// </summary>
+public enum UISound {
+	NIL,
+	BUTTONCLICK,
+	BUTTONSELECT,
+	BUTTONDIALOG,
+	INVENTORYOPEN,
+	INVENTORYCLOSE,
+	MAPOPEN,
+	MAPCLOSE,
+	OPTIONSOPEN,
+	OPTIONSCLOSE,
+	RETURNTOTITLE,
+	STOREOPEN,
+	STORECLOSE,
+	STOREBUYITEM,
+	STORESELLITEM,
+	DELETECHARBUTTON,
+	DELETECHARCANCEL,
+	DELETECHARCONFIRM,
+	SFXTEST,
+}

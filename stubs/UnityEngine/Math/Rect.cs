@@ -1,0 +1,43 @@
+// Stand-in for UnityEngine.Rect and RectOffset: an axis-aligned 2D rectangle, and layout padding.
+namespace UnityEngine
+{
+    public struct Rect
+    {
+        float m_x, m_y, m_w, m_h;
+        public Rect(float x, float y, float width, float height) { m_x = x; m_y = y; m_w = width; m_h = height; }
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
+
+        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
+
+        public float x { get => m_x; set => m_x = value; }
+        public float y { get => m_y; set => m_y = value; }
+        public float width { get => m_w; set => m_w = value; }
+        public float height { get => m_h; set => m_h = value; }
+        public Vector2 position { get => new Vector2(m_x, m_y); set { m_x = value.x; m_y = value.y; } }
+        public Vector2 size { get => new Vector2(m_w, m_h); set { m_w = value.x; m_h = value.y; } }
+        public Vector2 center { get => new Vector2(m_x + m_w / 2f, m_y + m_h / 2f); set { m_x = value.x - m_w / 2f; m_y = value.y - m_h / 2f; } }
+        public Vector2 min { get => new Vector2(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
+        public Vector2 max { get => new Vector2(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
+        public float xMin { get => m_x; set { float xm = xMax; m_x = value; m_w = xm - m_x; } }
+        public float yMin { get => m_y; set { float ym = yMax; m_y = value; m_h = ym - m_y; } }
+        public float xMax { get => m_x + m_w; set => m_w = value - m_x; }
+        public float yMax { get => m_y + m_h; set => m_h = value - m_y; }
+
+        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
+        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
+
+        public static bool operator ==(Rect a, Rect b) => a.m_x == b.m_x && a.m_y == b.m_y && a.m_w == b.m_w && a.m_h == b.m_h;
+        public static bool operator !=(Rect a, Rect b) => !(a == b);
+        public override bool Equals(object o) => o is Rect r && r == this;
+        public override int GetHashCode() => System.HashCode.Combine(m_x, m_y, m_w, m_h);
+
+        public override string ToString() => $"(x:{m_x:F2}, y:{m_y:F2}, width:{m_w:F2}, height:{m_h:F2})";
+    }
+
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+}
