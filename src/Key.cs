@@ -252,3 +252,63 @@ public struct KeyMapping {
 		}
 	}
 }
+
+/// <summary>
+/// The input actions the player binds keys to. A name's '_' parts are the menus of the remapping
+/// screen (KeyExtensions.FTrySplitMenus), and its first part picks the category that conflicts are
+/// checked within. Key mappings name these in the "keymappings2" bucket and in saved permaflags, so
+/// renaming one drops its bindings. The remapping screen lists (Key)1 to (Key)48; Movement_Jump
+/// comes after them and is bound only by the mappings.
+/// </summary>
+public enum Key {
+	None = 0,
+	Interact,
+	Movement_Up,
+	Movement_Down,
+	Movement_Left,
+	Movement_Right,
+	Menus_Map,
+	Menus_Inventory,
+	Menus_CharacterSheet,
+	Menus_Options,
+	Menus_CloseMenu,
+	Menus_ShowHideOverlay,
+	UI_Up,
+	UI_Down,
+	UI_Left,
+	UI_Right,
+	UI_Confirm,
+	UI_Sort,
+	UI_ScrollUp,
+	UI_ScrollDown,
+	UI_ScrollLeft,
+	UI_ScrollRight,
+	UI_LeftTrigger,
+	UI_RightTrigger,
+	Dialog_Button_1,
+	Dialog_Button_2,
+	Dialog_OptionUp,
+	Dialog_OptionDown,
+	Dialog_ScrollUp,
+	Dialog_ScrollDown,
+	Map_ScrollUp,
+	Map_ScrollDown,
+	Map_ScrollLeft,
+	Map_ScrollRight,
+	Map_Select,
+	Map_Wander,
+	Map_ZoomIn,
+	Map_ZoomOut,
+	Combat_Action,
+	Combat_Action_Up,
+	Combat_Action_Down,
+	Combat_Action_Left,
+	Combat_Action_Right,
+	Combat_Options,
+	Combat_Target_Up,
+	Combat_Target_Down,
+	Combat_Target_Left,
+	Combat_Target_Right,
+	Combat_Target_Next,
+	Movement_Jump,
+}
