@@ -71,8 +71,8 @@ public class BeamEmitter2 : MonoBehaviour
         travelSpeed = mpsys.GetFloat("speed", 100);
         duration = mpsys.GetFloat("duration", 1);
         lifetime = mpsys.GetFloat("lifetime", 1);
-        fadeInTime = mpsys.GetFloat("fadeInTime");
-        fadeOutTime = mpsys.GetFloat("fadeOutTime");
+        fadeInTime = mpsys.GetFloat("fadeInTime", fadeInTime);
+        fadeOutTime = mpsys.GetFloat("fadeOutTime", fadeOutTime);
         // Final fade defaults to the regular fade-out time when not given.
         fadeOutTimeFinal = mpsys.GetFloat("fadeOutTimeFinal", fadeOutTime);
         string t = mpsys.GetString("animation");

@@ -64,8 +64,8 @@ public class CloudSystem : MonoBehaviour
         {
             GameObject objClud = new GameObject("cloud", typeof(SpriteRenderer));
             Transform xfrmCloud = objClud.transform;
-            // Spaced evenly from world x 0, centred in each slot, not starting at xMin.
-            xfrmCloud.position = new Vector3((0.5f + iCloud) * dXCloud, Random.Range(yRange.x, yRange.y), Random.Range(zRange.x, zRange.y));
+            // Spaced evenly from xMin, centred in each slot.
+            xfrmCloud.position = new Vector3(xRange.x + (0.5f + iCloud) * dXCloud, Random.Range(yRange.x, yRange.y), Random.Range(zRange.x, zRange.y));
             xfrmCloud.SetParent(transform, true);
 
             Cloud cloud;

@@ -51,9 +51,9 @@ public class HoofprintPale : Hoofprint
             dX = 1 - dX;
 
         Color col = m_colBase;
-        // Alpha swings between a*(a-fadeDelta) and a*a; e.g. base alpha 1 and delta 0.1 give 0.9
-        // to 1.
-        col.a *= Mathf.Lerp(col.a - fadeDelta, col.a, dX);
+        // Alpha swings between a-fadeDelta and a; e.g. base alpha 0.5 and delta 0.1 give 0.4 to
+        // 0.5.
+        col.a = Mathf.Lerp(col.a - fadeDelta, col.a, dX);
         return col;
     }
 

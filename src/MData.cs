@@ -218,10 +218,10 @@ public class MData
     //      Some types are funky enough to get their own handling.
     //
 
-    public virtual int GetInt(string key, int defval = int.MinValue, bool warnIfNotFound = true)
+    public virtual int GetInt(string key, int defval = 0, bool warnIfNotFound = true)
     {
-        // A missing, empty or non-numeric value gives defval. The int.MinValue default lets
-        // callers tell "absent" apart from 0.
+        // A missing, empty or non-numeric value gives defval. Callers that must tell "absent"
+        // apart from 0 pass int.MinValue.
         string val = GetString(key, null, warnIfNotFound);
         if (string.IsNullOrEmpty(val))
             return defval;
@@ -254,7 +254,7 @@ public class MData
     public void SetInt(string key, int nv)
     {
         // With removeZeroes on, storing 0 deletes the key, so a later GetInt(key) returns its
-        // default (int.MinValue unless given), not 0.
+        // default (0 unless given).
         if (nv == 0 && this.removeZeroes)
         {
             data.Remove(key);

@@ -56,7 +56,7 @@ public class PortraitBuilder : MonoBehaviour
         }
 
         UpdateFacing();
-        UpdateAlpha((data != null) ? data.GetFloat("alpha") : 1);
+        UpdateAlpha((data != null) ? data.GetFloat("alpha", 1) : 1);
     }
 
     public void ConfigureForPlayer()

@@ -38,7 +38,7 @@ public class Projectile : MonoBehaviour
       proj.stopAtTarget = true;
       proj.tumbleTransform = proj.transform;
       // Converts degrees per second into revolutions per second, the unit tumbleRate uses.
-      proj.tumbleRate = mproj.tumbleRate / 360;
+      proj.tumbleRate = mproj.tumbleRate / 360f;
 
       // Pass 0 builds fly addons, pass 1 hit addons.
       for (int i = 0; i < 2; i++)

@@ -235,10 +235,10 @@ public class StartupState : GameState {
 		SetResolution,
 		PatchSaveFilePath,
 		ShowSplash,
-		ProcessArguments,
 		StartPlatformStuff,
 		Beat,
 		LoadPermaFlags,
+		ProcessArguments,
 		LoadAssetBundles,
 		CreateInputManager,
 		LoadMainScene,
@@ -259,8 +259,7 @@ public class StartupState : GameState {
 	}
 
 	/// <summary>
-	/// Runs after SetState(ShowSplash) has completed, since MPlayer.instance must already be usable
-	/// here.
+	/// Runs after LoadPermaFlags, so the loaded permaflags don't overwrite what it sets.
 	/// </summary>
 	private static void ProcessArguments() {
 		foreach( var strArg in System.Environment.GetCommandLineArgs() ) {

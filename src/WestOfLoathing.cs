@@ -122,8 +122,7 @@ public class WestOfLoathing : MonoBehaviour
 	}
 
 	public static int MAX_SAVES {
-		// Always returns 0 and ignores the maxSavedGames field.
-		get { return 0; }
+		get { return instance != null ? instance.maxSavedGames : 0; }
 	}
 
 	public static int RESOURCE_CACHE_CHECKPOINT_COUNT {

@@ -29,6 +29,19 @@ namespace UnityEngine
         // SceneManager.LoadSceneAsync(name, mode) runs build.
         public static void RegisterScene(string name, Action build) => SceneManager.s_Scenes[name] = build;
 
+        // The scene's root objects, in the order they were made (the host walks them to read the screen).
+        public static GameObject[] roots => Engine.gameObjects.FindAll(g => g.inScene && g.transform.parent is null).ToArray();
+
+        // Types text into the InputField of the selected object (EventSystem.current); false if there is none.
+        public static bool Type(string text)
+        {
+            var selected = EventSystems.EventSystem.current != null ? EventSystems.EventSystem.current.currentSelectedGameObject : null;
+            var field = selected != null ? selected.GetComponent<UI.InputField>() : null;
+            if (field == null) return false;
+            foreach (var ch in text) field.Append(ch);
+            return true;
+        }
+
         // Destroys every scene object, forgets registrations, input, time and logged exceptions.
         public static void Reset()
         {
