@@ -485,6 +485,7 @@ public class Achievements {
   }
 
   private static void LogError(string str) {
+    UnityEngine.Debug.LogError(LOG_PREFIX + str);
   }
   
   private const string LOG_PREFIX = "[galaxy achievements] ";

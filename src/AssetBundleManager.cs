@@ -219,7 +219,8 @@ public class AssetBundleManager
 
     private static void LogError(string str)
     {
-        // We don't normally want to spam the log with errors for DLC.
+        // A warning, not an error: we don't normally want to spam the log with errors for DLC.
+        Debug.LogWarning(str);
     }
 
     private bool FTryLoadAssetBundleInternal(AssetBundleLoadInfo abli)

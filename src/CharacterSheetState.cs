@@ -41,6 +41,13 @@ public class CharacterSheetState : MenuOverlayState {
 		Destroy( m_gobjUI );
 	}
 
+	/// <summary>
+	/// A "close:character_sheet" script exit closes it, as the other menu screens close.
+	/// </summary>
+	public override void OnClose() {
+		PopSelf();
+	}
+
 	void Refresh() {
 		foreach( var listing in m_arySkillListing ) {
 			listing.UpdateAllInfo();

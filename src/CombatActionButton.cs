@@ -98,6 +98,7 @@ public class CombatActionButton : MonoBehaviour {
             // it is null.
             m_strbDescription = new StringBuilder();
             m_fDisallowedByScript = false;
+            m_fDisabledByScript = false;
             MEvalContext ectx = CombatManager.instance.EctxPrepare(actorMe, dataTarget, HandleCommandButtonDescription);
             ectx.AddNamespace(strTypeDescToRun, dataForScript);
 
@@ -113,8 +114,7 @@ public class CombatActionButton : MonoBehaviour {
             strDesc = m_strbDescription.ToString();
             m_strbDescription = null;
 
-            // This flag is never cleared here, so once a script super-disables this button it
-            // stays disabled on every later update.
+            // Only a super-disable from this run greys the button out; the flag was cleared above.
             if (m_fDisabledByScript) {
                 this.isEnabled = false;
             }

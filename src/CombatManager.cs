@@ -2895,7 +2895,7 @@ public class CombatManager : MonoBehaviour
 									// the row start + 2, scanning -1 toward the back, for example
 									// 4 gives 6, 5, 4. On the enemy side it is the row start,
 									// scanning +1, for example 14 gives 13, 14, 15.
-									gridposFront = (((gridposTarget - 1) / 3) * 3) + 2;
+									gridposFront = (((gridposTarget - 1) / 3) * 3) + 3;
 									dgridposPerpendicular = -1;
 								}
 								else

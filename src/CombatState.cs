@@ -37,6 +37,15 @@ public class CombatState : GameState {
 		m_uid = ++s_uidFight;
 	}
 
+	/// <summary>
+	/// The combat speed option (read again when the options close) runs the world clock and the
+	/// sounds at its rate for the fight.
+	/// </summary>
+	public override void OnEnter() {
+		ClockState.SetClockRatio( MPlayer.instance.combatSpeed, ClockState.Clock.World );
+		SoundPlayer.instance.PushAudioRate( MPlayer.instance.combatSpeed );
+	}
+
 	public override bool FTryGetWaareq( ref WaaRequest waareq ) {
 		waareq = WaaRequest.None;
 		waareq.waaid = m_waaid;
@@ -66,6 +75,8 @@ public class CombatState : GameState {
 	}
 
 	public override void OnPop() {
+		ClockState.SetClockRatio( 1, ClockState.Clock.World );
+		SoundPlayer.instance.PopAudioRate();
 		if( m_combat != null ) {
 			m_combat.onCompleteCombat -= OnCompleteCombat;
 		}

@@ -54,6 +54,8 @@ public class DialogPrompt : MonoBehaviour {
 	}
 
 	void Start() {
+		// Selected too, so typing and the arrow keys go to the field.
+		UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(input.gameObject);
 		input.ActivateInputField();
 	}
 

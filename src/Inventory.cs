@@ -61,19 +61,29 @@ public class Inventory : MonoBehaviour {
 		if (dragIcon != null) dragIcon.gameObject.SetActive(false);
 
 		BuildFilters();
-		if (gearPrefab != null) {
-			foreach (string strSlot in MPlayer.instance.gear.Keys) {
-				InventoryGear ig = Instantiate(gearPrefab);
-				ig.transform.SetParent(gearParent, false);
-				ig.slot = strSlot;
-				ig.onClick = (g) => Select(g.item);
-				ig.onDoubleClick = (g) => SetEquipped(g.item, false);
-				ig.onDrag = (pos, g) => ShowDrag(pos, g.item);
-				ig.onDrop = OnDropGear;
-				m_aryGear.Add(ig);
-			}
-		}
 		Refresh();
+	}
+
+	/// <summary>
+	/// One InventoryGear per slot the player has; a script run from here (a used item) can add
+	/// slots, so they are rebuilt with the rows.
+	/// </summary>
+	void BuildGear() {
+		InventoryGear.DeselectAll();
+		foreach (InventoryGear ig in m_aryGear) Destroy(ig.gameObject);
+		m_aryGear.Clear();
+		if (gearPrefab == null) return;
+		foreach (string strSlot in MPlayer.instance.gear.Keys) {
+			InventoryGear ig = Instantiate(gearPrefab);
+			ig.transform.SetParent(gearParent, false);
+			ig.name = strSlot;
+			ig.slot = strSlot;
+			ig.onClick = (g) => Select(g.item);
+			ig.onDoubleClick = (g) => SetEquipped(g.item, false);
+			ig.onDrag = (pos, g) => ShowDrag(pos, g.item);
+			ig.onDrop = OnDropGear;
+			m_aryGear.Add(ig);
+		}
 	}
 
 	protected virtual void Update() {
@@ -138,6 +148,7 @@ public class Inventory : MonoBehaviour {
 		foreach (MItem item in aryItem) {
 			InventoryItem row = Instantiate(itemPrefab);
 			row.transform.SetParent(itemParent, false);
+			row.name = item.id;
 			row.item = item;
 			row.invid = item.invid;
 			row.sprite = SprIcon(item);
@@ -151,6 +162,7 @@ public class Inventory : MonoBehaviour {
 			row.onDrop = OnDropItem;
 			m_aryRow.Add(row);
 		}
+		BuildGear();
 		foreach (InventoryGear ig in m_aryGear) ig.item = player.ItemGetGear(ig.slot);
 		if (statsText != null) statsText.text = player.StrInventoryStats();
 		ShowFilters();
@@ -174,7 +186,7 @@ public class Inventory : MonoBehaviour {
 		}
 		if (descriptionText != null) descriptionText.text = item == null ? "" : item.StrFullDescription();
 
-		string strScript = item == null ? null : item.GetString("script", null, false);
+		string strScript = StrUseScript(item);
 		if (useButton != null) {
 			useButton.gameObject.SetActive(!string.IsNullOrEmpty(strScript));
 			if (!string.IsNullOrEmpty(strScript)) {
@@ -191,6 +203,14 @@ public class Inventory : MonoBehaviour {
 				equipButton.isCursed = player.FIsSlotCursed(item.slot);
 			}
 		}
+	}
+
+	/// <summary>
+	/// An item's "script" runs on use, except a combat item's: that one is for fights only.
+	/// </summary>
+	static string StrUseScript(MItem item) {
+		if (item == null || item.slot == "combatitem") return null;
+		return item.GetString("script", null, false);
 	}
 
 	static bool FIsGear(MItem item) {
@@ -226,17 +246,18 @@ public class Inventory : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Runs the item's "script" with the item as namespace "item", as acquiring does; an "invpopup"
-	/// entry state shows it in the inventory popup. Consumables are used up first, as in combat.
+	/// Runs the item's "script" with the item as namespace "item", as acquiring does, and as the
+	/// context data that the consume op removes; an "invpopup" entry state shows it in the
+	/// inventory popup. Consumables are used up first, as in combat.
 	/// </summary>
 	protected void UseItem(MItem item) {
 		if (item == null) return;
-		string strScript = item.GetString("script", null, false);
+		string strScript = StrUseScript(item);
 		if (string.IsNullOrEmpty(strScript)) return;
 		if (string.Equals(item.cat, "consumable", StringComparison.CurrentCultureIgnoreCase)) {
 			MPlayer.instance.RemoveItem(item.invid, 1);
 		}
-		ScriptContext ctx = new ScriptContext(strScript, MPlayer.instance, Waa.instance != null ? Waa.instance.waa : null, null, false);
+		ScriptContext ctx = new ScriptContext(strScript, MPlayer.instance, Waa.instance != null ? Waa.instance.waa : null, item, false);
 		ctx.evalContext.AddNamespace("item", item);
 		ctx.Run();
 		m_fRefresh = true;

@@ -236,6 +236,7 @@ public class MapScroll : MonoBehaviour {
 		}
 		this.map.cellSize = new Vector2(wCell, hCell);
 		float hc = hCell * cRow;
+		m_hMap = hc;
 
 		string waaidRoot = "";
 		PathFindMap.Obstacle obs = new PathFindMap.Obstacle();
@@ -334,31 +335,26 @@ public class MapScroll : MonoBehaviour {
 		}
 	}
 
+	// The map height Load flips node y against.
+	float m_hMap;
+
 	/// <summary>
-	/// Saves the icon's position in the same top-down, left-edge form the node data uses. It then
-	/// rebuilds the on-screen position the way SetIconPosition does, except that posWorld here is
-	/// not lowered by the sprite height.
+	/// Puts the icon's base (posWorld) at pos and saves the spot as node data reads it, the icon's
+	/// left edge and top measured down from the top, so that Load places it here again. (Saving
+	/// the base as the top, flipped against iconParent's height, moved it down by its height on
+	/// every load.)
 	/// </summary>
 	void SetMovableIconPosition(MapIcon micon, Vector2 pos) {
-		Rect rectMap = iconParent.rect;
-		Vector2 size = rectMap.size;
 		float x = pos.x;
-		float y = size.y - pos.y;
+		float y = m_hMap - pos.y;
 		if (micon.sprite != null) {
 			Rect rect = micon.sprite.rect;
 			x -= rect.width * 0.5f;
+			y -= rect.height;
 		}
 		string strCoords = String.Format("{0},{1}", (int)x, (int)y);
 		MPlayer.instance.SetMovableMapIconCoords(micon.id, strCoords);
-		y = size.y - y;
-		float hOffset = 0;
-		if (micon.sprite != null) {
-			Rect rect = micon.sprite.rect;
-			x += rect.width * 0.5f;
-			hOffset = rect.height;
-		}
-		micon.transform.localPosition = new Vector3(x, y + hOffset, 0);
-		micon.posWorld = new Vector2(x, y);
+		SetIconPosition(micon, (int)x, m_hMap - (int)y);
 	}
 
 	void RefreshIconVisibility() {

@@ -135,6 +135,9 @@ public class RemapKeys : MonoBehaviour
         {
             case State.Nil:
                 m_keymapCur = KeyMapping.current;
+                // Edits go to a copy of the rows: the struct copy alone shares keys[] with the
+                // current and the stock mapping, so a discard would keep them.
+                m_keymapCur.keys = (KeyMapping.KeyInfo[])m_keymapCur.keys.Clone();
                 // The suffix is added only once, so reopening the screen does not give "X - Custom
                 // - Custom".
                 if (!m_keymapCur.name.EndsWith(CUSTOMIZED_SUFFIX))

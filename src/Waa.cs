@@ -136,6 +136,9 @@ public class Waa : MonoBehaviour {
 	static public void TeleportToSavedWaa(string strDest) {
 		// Saved form is "id" or "id,x,z". Any other number of fields is ignored, and non-integer x
 		// or z makes int.Parse throw.
+		// The request left from the last character is dropped first: a save naming an unknown
+		// area then leaves none, and GameplayState counts the load as failed.
+		s_waareqTeleport = WaaRequest.None;
 		string [] astr = strDest.Split(',');
 		if (astr.Length == 3) {
 			TeleportWithPoint(astr[0], int.Parse(astr[1]), int.Parse(astr[2]), false);

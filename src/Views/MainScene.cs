@@ -14,6 +14,10 @@ public static partial class Views {
 		wol.waaPrefab = Resources.Load<Waa>( "views/waa" );
 		wol.playerPrefab = Resources.Load<PlayerController>( "views/player" );
 		wol.audioMixer = new AudioMixer { name = "mixer" };
+		// The sounds dialogs play as they list what a script gave; none here.
+		wol.dialogAddStuffSounds = new string[0];
+		wol.speechBubblePrefab = Resources.Load<CombatSpeechBubble>( "views/speech_bubble" );
+		wol.thoughtBubblePrefab = Resources.Load<CombatSpeechBubble>( "views/thought_bubble" );
 
 		Root( "ModelLoader", typeof( ModelLoader ) );
 
@@ -41,13 +45,17 @@ public static partial class Views {
 		var dialog = Go( strName, parent, typeof( RectTransform ), type ).GetComponent( type );
 		Set( dialog, "contentParent", Go( "content", dialog.transform, typeof( RectTransform ) ).transform );
 		Set( dialog, "optionParent", Go( "options", dialog.transform, typeof( RectTransform ) ).transform );
+		DialogParts( dialog );
+		SkillLineParts( dialog );
+		MapParts( dialog );
 	}
 
 	/// <summary>
-	/// The area template StartupState instantiates once: Waa with the six parents it fills.
+	/// The area template StartupState instantiates once: Waa with the six parents it fills, and the
+	/// walkable mesh the player moves on.
 	/// </summary>
 	static GameObject WaaPrefab() {
-		var waa = Go<Waa>( "waa", null );
+		var waa = Go( "waa", null, typeof( Waa ), typeof( PathMesh ) ).GetComponent<Waa>();
 		waa.elementParent = Go( "elements", waa.transform ).transform;
 		waa.floorElementParent = Go( "floor_elements", waa.transform ).transform;
 		waa.backWallParent = Go( "back_wall", waa.transform ).transform;
@@ -58,11 +66,18 @@ public static partial class Views {
 	}
 
 	/// <summary>
-	/// The player GameplayState instantiates: PlayerController with its body under it.
+	/// The player GameplayState instantiates: PlayerController with its body under it, whose
+	/// cowboy and cowgirl parts show by the player's gender. Its box (playerSize wide and deep) on a
+	/// body walks into element triggers.
 	/// </summary>
 	static GameObject PlayerPrefab() {
-		var gobj = Go( "player", null, typeof( PlayerController ) );
-		Go( "body", gobj.transform, typeof( BodyBuilderPlayer ) );
+		var gobj = Go( "player", null, typeof( PlayerController ), typeof( BoxCollider ), typeof( Rigidbody ) );
+		var box = gobj.GetComponent<BoxCollider>();
+		box.center = new Vector3( 0, 25, 0 );
+		box.size = new Vector3( 33, 50, 10 );
+		var body = Go<BodyBuilderPlayer>( "body", gobj.transform );
+		body.cowboyParts = new[] { Go( "cowboy", body.transform ) };
+		body.cowgirlParts = new[] { Go( "cowgirl", body.transform ) };
 		return gobj;
 	}
 }

@@ -10,6 +10,8 @@ public static partial class Views {
 		Prefab( "prefabs/ui/title_screen", TitleScreen );
 		Prefab( "prefabs/ui/shootable_reticle", ShootableReticle );
 		Prefab( "prefabs/ui/confirm_dialog", ConfirmDialog );
+		// The area camera (waa key "camera", default exterior); it follows the player, when there is one.
+		Prefab( "prefabs/camera_exterior", () => Go( "camera_exterior", null, typeof( Camera ), typeof( FollowCamera ) ) );
 	}
 
 	static GameObject TitleScreen() {

@@ -22,6 +22,13 @@ public static partial class Views {
 		StandIn.RegisterScene( MAIN_SCENE, MainScene );
 		RegisterPrefabs();
 		RegisterTitleSigns();
+		RegisterOptions();
+		RegisterNewGame();
+		RegisterSaves();
+		RegisterExplore();
+		RegisterCombat();
+		RegisterInventoryAndSheet();
+		RegisterMapTravel();
 	}
 
 	static void Prefab( string strPath, Func<GameObject> make ) {

@@ -80,12 +80,8 @@ public class KeyTests
           ""scripts"": {
             ""desc_pistol"": { ""start"": [ [""say"", ""Bang.""], [""disableskill"", ""Out of bullets.""] ] },
             ""desc_cannon"": { ""start"": [ [""superdisableskill"", ""Too heavy.""] ] } } }");
-        // No combat view yet: a bare manager and button, the button asleep (its Awake wants the prefab).
-        new GameObject("combat", typeof(CombatManager));
-        var gobj = new GameObject("button");
-        gobj.SetActive(false);
-        var cab = gobj.AddComponent<CombatActionButton>();
-        cab.disabledOverlay = gobj.AddComponent<Image>();
+        var cm = Object.Instantiate(Resources.Load<GameObject>("prefabs/combat/manager")).GetComponent<CombatManager>();
+        var cab = cm.itemActionGrid.AddAction(null, null, null, true);
 
         cab.item = ModelManager.GetItem("pistol");
         cab.UpdateState(null, null);
@@ -97,5 +93,9 @@ public class KeyTests
         cab.UpdateState(null, null);
         Assert.Equal("Too heavy.", cab.description);
         Assert.False(cab.isEnabled);
+
+        cab.item = ModelManager.GetItem("pistol");      // the super-disable was the cannon's alone
+        cab.UpdateState(null, null);
+        Assert.True(cab.isEnabled);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Galaxy.Api's GalaxyInstance and its services (the store platform's SDK): Init signs in a local user at once; achievements are kept in memory for the run; requests call their registered listeners back when ProcessData pumps; no purchase or DLC is granted.
+// Stand-in for Galaxy.Api's GalaxyInstance and its services (the store platform's SDK): Init signs in a local user at once; achievements are kept in memory for the run; requests call their registered listeners back when ProcessData pumps; no purchase or DLC is granted (tests may set a DLC installed or a retrieve to fail).
 using System;
 using System.Collections.Generic;
 
@@ -25,7 +25,12 @@ namespace Galaxy.Api
 				foreach (IGalaxyListener listener in registrar.Of(t))
 				{
 					if (listener is IUserStatsAndAchievementsRetrieveListener retrieve)
-						retrieve.OnUserStatsAndAchievementsRetrieveSuccess(localUser);
+					{
+						if (stats.retrieveFails)
+							retrieve.OnUserStatsAndAchievementsRetrieveFailure(localUser, IUserStatsAndAchievementsRetrieveListener.FailureReason.FAILURE_REASON_UNDEFINED);
+						else
+							retrieve.OnUserStatsAndAchievementsRetrieveSuccess(localUser);
+					}
 					else if (listener is IStatsAndAchievementsStoreListener store)
 						store.OnUserStatsAndAchievementsStoreSuccess();
 				}
@@ -64,6 +69,7 @@ namespace Galaxy.Api
 	public class IStats
 	{
 		readonly Dictionary<string, uint> unlocked = new Dictionary<string, uint>();	// name -> unlock time (Unix seconds)
+		public bool retrieveFails;	// stand-in only: a test sets it to have retrieves answered with failure
 
 		public void GetAchievement(string name, ref bool isUnlocked, ref uint unlockTime)
 		{
@@ -88,7 +94,8 @@ namespace Galaxy.Api
 
 	public class IApps
 	{
-		// No DLC is owned.
-		public bool IsDlcInstalled(ulong productID) { return false; }
+		public readonly HashSet<ulong> installed = new HashSet<ulong>();	// stand-in only: empty, no DLC is owned unless a test adds one
+
+		public bool IsDlcInstalled(ulong productID) { return installed.Contains(productID); }
 	}
 }

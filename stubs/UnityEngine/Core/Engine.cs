@@ -199,12 +199,13 @@ namespace UnityEngine
             foreach (var c in coroutines.ToArray()) if (c.CanResume(endOfFrame)) c.Step();
         }
 
-        // One frame: Start (before a behaviour's first Update), Update, coroutines, LateUpdate, end of frame.
+        // One frame: Start (before a behaviour's first Update), trigger messages, Update, coroutines, LateUpdate, end of frame.
         internal static void Frame()
         {
             Time.Advance();
             var snap = behaviours.ToArray();
             foreach (var b in snap) if (b.m_Live && !b.m_Started) { b.m_Started = true; Send(b, "Start"); }
+            Rigidbody.Step();
             foreach (var b in snap) if (b.m_Live && b.m_Started) Send(b, "Update");
             RunCoroutines(false);
             foreach (var b in snap) if (b.m_Live && b.m_Started) Send(b, "LateUpdate");

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Vector4: a 4D vector (shader parameters), convertible from Vector2/Vector3.
+// Stand-in for UnityEngine.Vector4: a 4D vector (shader parameters), convertible from Vector2.
 namespace UnityEngine
 {
     public struct Vector4
@@ -8,9 +8,6 @@ namespace UnityEngine
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
         public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
         public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
         public override string ToString() => $"({x:F1}, {y:F1}, {z:F1}, {w:F1})";
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine.UI layout components, CanvasScaler and GraphicRaycaster: hold their settings; no layout or hit test is computed.
+// Stand-in for the UnityEngine.UI layout components, CanvasScaler and GraphicRaycaster: hold their settings; no hit test is computed, and only HorizontalLayoutGroup places its children.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -29,6 +29,22 @@ namespace UnityEngine.UI
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    // Lays the active children out in a row, spacing apart, after each frame's updates (Unity does it
+    // when the canvas rebuilds); code that navigates by position (CombatActionGrid) rests on it.
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+        void LateUpdate()
+        {
+            float x = 0f;
+            foreach (Transform child in transform)
+            {
+                if (!child.gameObject.activeSelf) continue;
+                child.localPosition = new Vector3(x, 0f, 0f);
+                x += spacing;
+            }
+        }
+    }
 
     public class GridLayoutGroup : LayoutGroup
     {
