@@ -2046,6 +2046,7 @@ public class MCommand
 			case Op.ADDPROPERTY:
 				return "sssssssss";
 
+			case Op.ADDXP:
 			case Op.ADDMUSXP:
 			case Op.ADDMYSXP:
 			case Op.ADDMYSTXP:

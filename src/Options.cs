@@ -217,7 +217,9 @@ public class Options : MonoBehaviour
 
 	private void Update()
 	{
-		if (ControlLegend.activeGroup != m_ctrlgrp)
+		// The sub-screens (video, keyboard, remap, confirm) push no legend group, so the top state
+		// is checked too; otherwise their keys would also move and press this screen's controls.
+		if (ControlLegend.activeGroup != m_ctrlgrp || !WestOfLoathing.instance.state_machine.IsState(OptionsState.NAME))
 		{
 			return;
 		}

@@ -44,7 +44,7 @@ public static partial class Views {
 			dialog.gameObject.AddComponent<VerticalLayoutGroup>();
 			popup.layoutGroupFinal = Go<VerticalLayoutGroup>( "final", dialog.transform );
 			popup.layoutElementFinal = popup.layoutGroupFinal.gameObject.AddComponent<LayoutElement>();
-			Set( popup, "backgrounds", new[] { new Popup.Background { artLeftSide = Go( "art", dialog.transform ), artRightSide = Go( "art_right", dialog.transform ) } } );
+			Set( popup, "backgrounds", new[] { new Popup.Background { artLeftSide = Go( "art", dialog.transform ) } } );
 		}
 	}
 

@@ -48,6 +48,7 @@ public static partial class Views {
 		DialogParts( dialog );
 		SkillLineParts( dialog );
 		MapParts( dialog );
+		JournalParts( dialog );
 	}
 
 	/// <summary>
@@ -75,6 +76,8 @@ public static partial class Views {
 		var box = gobj.GetComponent<BoxCollider>();
 		box.center = new Vector3( 0, 25, 0 );
 		box.size = new Vector3( 33, 50, 10 );
+		// Clicking an element the box already touches triggers it at once (no walk, no trigger enter).
+		gobj.GetComponent<PlayerController>().objectTrigger = box;
 		var body = Go<BodyBuilderPlayer>( "body", gobj.transform );
 		body.cowboyParts = new[] { Go( "cowboy", body.transform ) };
 		body.cowgirlParts = new[] { Go( "cowgirl", body.transform ) };

@@ -29,6 +29,8 @@ public static partial class Views {
 		RegisterCombat();
 		RegisterInventoryAndSheet();
 		RegisterMapTravel();
+		RegisterStore();
+		RegisterJournal();
 	}
 
 	static void Prefab( string strPath, Func<GameObject> make ) {

@@ -58,13 +58,10 @@ public class AchievementTests
         Assert.Contains("Achievement Sharpshooter (never granted): locked.", PopupText());
         Assert.True(FInGalaxy("ach_sign_reader"));
 
-        StandIn.SetKey(KeyCode.A, true);                                    // a step away, and back
+        StandIn.SetKey(KeyCode.DownArrow, true);                            // a step away, and back
         StandIn.Frame();
-        StandIn.SetKey(KeyCode.A, false);
-        File.AppendAllText("/tmp/s/out.txt", "\nafter A " + PlayerController.instance.transform.position + " popup " + Popup.instance.isTriggered);
+        StandIn.SetKey(KeyCode.DownArrow, false);
         sign.FakeOnShoot();
-        for (int i = 0; i < 100; i++) StandIn.Frame();
-        File.AppendAllText("/tmp/s/out.txt", "\nafter shoot " + PlayerController.instance.transform.position + " popup " + Popup.instance.isTriggered + " " + PopupText());
         Until(() => PopupText().Contains("Sign Reader was unlocked already. Granting it again."));
         Assert.Contains("Achievement Sign Reader: unlocked.", PopupText());
         Assert.False(FInGalaxy("ach_sharpshooter"));

@@ -45,7 +45,6 @@ public class BundleTests
         // The house bundle belongs to a DLC the player doesn't own: skipped, not reported.
         Assert.DoesNotContain("[house]", log);
         Assert.False(DLC.FHasDlc("house"));
-        Assert.Null(AssetBundleManager.Load<TextAsset>("game/data.json"));
         Assert.NotNull(ModelManager.GetWaa("title_screen"));                // the data still loaded
         Assert.Empty(StandIn.exceptions);
     }

@@ -149,7 +149,6 @@ public class InventoryTests
         addxp.AddArg("15");
         addxp.Execute(cmd => ops.Add(cmd.op + " " + cmd.argChunk));
         string strSkill = player.GetString(MPlayer.KEY_AUTO_LEVEL_SKILL);
-        System.Console.WriteLine("DBG " + string.Join("; ", ops) + " xp=" + player.xp + " skills=" + string.Join(",", player.skills));
         Assert.Contains(strSkill, new[] { "skill_hex", "skill_fasttalk" });
         Assert.Equal(1, player.NSkillLevel(strSkill));
         Assert.Equal(new[] { "ADDXP 15", "PROGRESSSKILL " + strSkill + ",2,0,15,20" }, ops);

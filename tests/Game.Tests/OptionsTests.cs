@@ -70,9 +70,8 @@ public class OptionsTests
 
         Click("keycode3");                          // M off again
         Click("add");
-        Console.WriteLine("DS " + MPlayer.instance.dialogSpeed);
         Press(KeyCode.Q);                           // used by UI_ScrollLeft: another category
-        Console.WriteLine("DS " + MPlayer.instance.dialogSpeed);
+        Assert.Equal(1f, MPlayer.instance.dialogSpeed);     // the options screen below kept still
         Click("save_keys");
         Assert.True(Wol.state_machine.IsState(KeyboardOptionsState.NAME));
         Assert.Equal("Default - Custom", MPlayer.instance.keymapping);

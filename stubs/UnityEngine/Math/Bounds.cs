@@ -23,7 +23,5 @@ namespace UnityEngine
         }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
         public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
-
-        public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 }

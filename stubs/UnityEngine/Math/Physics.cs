@@ -4,7 +4,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public Vector3 point;
         public float distance;
     }
 
@@ -20,7 +19,7 @@ namespace UnityEngine
             foreach (Collider c in Collider.Live())
                 if ((layerMask & (1 << c.gameObject.layer)) != 0 && c.Segment(origin, end, out float t)
                     && (hitInfo.collider == null || t * maxDistance < hitInfo.distance))
-                    hitInfo = new RaycastHit { collider = c, distance = t * maxDistance, point = origin + dir * (t * maxDistance) };
+                    hitInfo = new RaycastHit { collider = c, distance = t * maxDistance };
             return hitInfo.collider != null;
         }
 

@@ -7,6 +7,5 @@ namespace UnityEngine
         public Ray(Vector3 origin, Vector3 direction) { m_origin = origin; m_direction = direction.normalized; }
         public Vector3 direction => m_direction;
         public Vector3 GetPoint(float distance) => m_origin + m_direction * distance;
-        public override string ToString() => $"Origin: {m_origin}, Dir: {m_direction}";
     }
 }

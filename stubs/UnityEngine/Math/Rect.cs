@@ -29,8 +29,6 @@ namespace UnityEngine
         public static bool operator !=(Rect a, Rect b) => !(a == b);
         public override bool Equals(object o) => o is Rect r && r == this;
         public override int GetHashCode() => System.HashCode.Combine(m_x, m_y, m_w, m_h);
-
-        public override string ToString() => $"(x:{m_x:F2}, y:{m_y:F2}, width:{m_w:F2}, height:{m_h:F2})";
     }
 
     public class RectOffset

@@ -1,0 +1,102 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ExploreTests
+{
+    static void Frames(int c) { for (int i = 0; i < c; i++) StandIn.Frame(); }
+
+    static void Press(KeyCode key, int cFrame = 1)
+    {
+        StandIn.SetKey(key, true);
+        Frames(cFrame);
+        StandIn.SetKey(key, false);
+        StandIn.Frame();
+    }
+
+    static string[] Lines(Component dialog) =>
+        dialog.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
+
+    [Fact]
+    public void WalkingIntoASignPopsItUpAndTheSheriffsChoiceMakesADeputy()
+    {
+        TestGame.Boot();
+        for (int i = 0; i < 300 && !(WestOfLoathing.instance != null && WestOfLoathing.instance.state_machine.IsState(TitleStateWaa.NAME) && Waa.instance.isLoaded); i++) StandIn.Frame();
+        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null));
+        Waa.TeleportToWaa("town");
+        for (int i = 0; i < 300 && (Waa.instance.waaid != "town" || Waa.instance.isLoadingOrGoingToLoad || FadeState.isFading); i++) StandIn.Frame();
+
+        // The area's onenter shows its title card until a key is pressed.
+        Assert.Equal(new[] { "DUSTY GULCH", "[1]", "Press any key" }, Lines(TopTitlePopup.instance));
+        Press(KeyCode.Space);
+        Assert.False(TopTitlePopup.instance.isTriggered);
+
+        // Walking right runs into the sign, whose "popup" entry state picks the Popup.
+        Press(KeyCode.RightArrow, 15);
+        Assert.True(Popup.instance.isTriggered);
+        Assert.Equal(new[] { "Dusty Gulch. Pop. 12." }, Lines(Popup.instance));
+
+        // A click on the sheriff walks there; his script opens the dialog, and option 1 swears the player in.
+        Waa.instance.ElementForId("sheriff").GetComponentInChildren<Shootable>().FakeOnShoot();
+        for (int i = 0; i < 300 && !Dialog.instance.isTriggered; i++) StandIn.Frame();
+        Assert.Equal("Ask for a job", Lines(Dialog.instance)[2]);
+        Press(KeyCode.Alpha1);
+        Assert.Equal(1, MPlayer.instance.GetInt("town_deputy", 0));
+        Assert.Equal(1, MPlayer.instance.CItem("town_badge"));
+        Assert.Contains("You acquire an item: deputy badge", Lines(Dialog.instance));
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
+    public void IfTakesOneLineAndAnElseOneMoreQueueAndAsideRunTheirLineLater()
+    {
+        TestGame.MainScene();
+        StandIn.Frame();
+        MPlayer.instance.Clear();
+        ModelManager.Instance.Clear();
+        ModelManager.Instance.Parse(@"{ ""scripts"": { ""nest"": { ""start"": [
+            [""if"", ""1""], [""if"", ""0""], [""addflag"", ""a""], [""else""], [""addflag"", ""b""], [""else""], [""addflag"", ""c""],
+            [""addflag"", ""n,2""],
+            [""queue""], [""if"", ""n>1""], [""addxp"", ""n""],
+            [""aside""], [""addflag"", ""s""],
+            [""addflag"", ""n,7""] ] } } }");
+
+        var state = ModelManager.GetScript("nest").firstState;
+        Assert.Equal(new[] { MCommand.Op.IF, MCommand.Op.ADDFLAG, MCommand.Op.QUEUE, MCommand.Op.ASIDE, MCommand.Op.ADDFLAG }, state.commands.Select(c => c.op));
+        var cmdIf = state.commands[0];
+        Assert.Equal(MCommand.Op.IF, cmdIf.CmdBlock(0).op);               // the inner if is the outer one's line...
+        Assert.Equal(1, cmdIf.CmdBlock(0).elseBlockSize);                 // ...and takes the first else
+        Assert.Equal(MCommand.Op.ADDFLAG, cmdIf.CmdElseBlock(0).op);      // the second else is the outer one's
+        Assert.Equal(MCommand.Op.IF, state.commands[2].CmdBlock(0).op);   // queue holds the if, which holds addxp
+
+        new ScriptContext("nest", MPlayer.instance).Run();
+        Assert.Equal(new[] { 0, 1, 0, 7, 0 }, new[] { "a", "b", "c", "n", "s" }.Select(k => MPlayer.instance.GetInt(k, 0)));
+        Assert.Equal(0, MPlayer.instance.GetInt("xp", 0));
+
+        Frames(3);
+        // The queued line's arguments were read when it was queued (n was 2), not when it ran.
+        Assert.Equal(2, MPlayer.instance.GetInt("xp", 0));
+        Assert.Equal(1, MPlayer.instance.GetInt("s", 0));
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
+    public void ConditionsReadFlagsAndItemsAndUnknownNamesReadAsZero()
+    {
+        MPlayer.instance.Clear();
+        MPlayer.instance.SetInt("deputy", 1);
+        MPlayer.instance.SetInt("bullets", 6);
+
+        Assert.Equal(1, MExpression.Evaluate("hasflag(deputy) && hasitem(badge)<1"));
+        Assert.Equal(0, MExpression.Evaluate("hasflag(nosuchflag)"));
+        Assert.Equal(0, MExpression.Evaluate("nosuchflag"));
+        Assert.Equal(1, MExpression.Evaluate("!nosuchflag"));
+        Assert.Equal(0, MExpression.Evaluate("nosuchfunction(deputy)"));
+        // Booleans split at the first operator, right side first: 0 && (0 || 1).
+        Assert.Equal(0, MExpression.Evaluate("0 && 0 || 1"));
+        Assert.Equal(1, MExpression.Evaluate("bullets <> 5 && bullets !< 6"));
+        Assert.Equal(4, MExpression.Evaluate("max(1,(bullets-2))"));
+        Assert.Equal(6, MExpression.Evaluate("bullets/0"));
+        Assert.False(new MCondition("bullets>6 || nosuchflag").Evaluate());
+    }
+}
