@@ -14,6 +14,7 @@ public class ConfirmState : GameState {
 	string m_strYes;
 	string m_strNo;
 	System.Action<bool> m_onConfirm;
+	int m_ctrlgrp;
 
 	public ConfirmState( string strTitle, string strMessage, string strYes, string strNo = null, System.Action<bool> onConfirm = null ) :
 		base( NAME, GameStateFlags.LetWorldFadeOut | GameStateFlags.BlurWorld | GameStateFlags.ShowUI | GameStateFlags.Exclusive | GameStateFlags.LetUIFadeIn ) {
@@ -31,9 +32,13 @@ public class ConfirmState : GameState {
 		m_dialog.stateName = name;
 		m_dialog.Init( m_strTitle, m_strMessage, m_strYes, m_strNo );
 		m_dialog.onConfirm += OnConfirm;
+		// A control group of its own, so the screen under the dialog (a store, the map, a menu) leaves
+		// the keys to it.
+		m_ctrlgrp = ControlLegend.NGroupPush();
 	}
 
 	public override void OnPop() {
+		ControlLegend.NGroupPop( m_ctrlgrp );
 		if( m_dialog != null ) {
 			Destroy( m_dialog.gameObject );
 			m_dialog = null;

@@ -1225,6 +1225,7 @@ public class Dialog : MonoBehaviour {
 					ectx.LogError("Command [" + cmd + "] expects an integer count between 1 and about 20, got [" + cmd.StrArg(1) + "]");
 					break;
 				}
+				EnsureTriggered();
 				string strBucket = cmd.StrArg(0);
 				string strDialsLabel = cmd.StrArg(2);
 				string strDefaultSettings = (cmd.argCount >= 4) ? cmd.StrArg(3) : null;

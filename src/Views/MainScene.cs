@@ -31,6 +31,7 @@ public static partial class Views {
 		DialogView( typeof( SilentMovieDialog ), "silent_movie", xfmCanvas );
 		DialogView( typeof( TopTitlePopup ), "top_title", xfmCanvas );
 		DialogView( typeof( InventoryPopup ), "inventory_popup", xfmCanvas );
+		DebugOverlayView( xfmCanvas );
 
 		var fs = Root( "FadeState", typeof( FadeState ) ).GetComponent<FadeState>();
 		fs.uiFader = Go<Fader>( "ui_fader", fs.transform );

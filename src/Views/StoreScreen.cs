@@ -6,7 +6,8 @@ public static partial class Views {
 	/// The store screen StoreState loads, and its item row. The store's rows lie in one line and the
 	/// player's in a line below it (the arrow keys move between them by position, Return buys or
 	/// sells the selected row); the "transact" button does the same for a click, each row selects
-	/// itself on a click, and each list has its sort toggles named after NpcStore.SortOrder.
+	/// itself on a click, "close_store" closes, and each list has its sort toggles named after
+	/// NpcStore.SortOrder.
 	/// </summary>
 	static void RegisterStore() {
 		Prefab( "views/store_item", StoreItemRow );
@@ -44,6 +45,9 @@ public static partial class Views {
 		store.transactButtonMeatText = Text( "meat", store.transactButton.transform );
 		store.yourMeatText = Text( "your_meat", store.transform );
 		store.countLabel = Text( "count", store.transform );
+		var close = Go( "close_store", store.transform, typeof( RectTransform ), typeof( Button ), typeof( PersistentCall ) ).GetComponent<PersistentCall>();
+		close.target = store;
+		close.method = "Close";
 		store.loadingObjects = new GameObject[0];
 		store.loadedObjects = new GameObject[0];
 

@@ -31,6 +31,8 @@ public static partial class Views {
 		RegisterMapTravel();
 		RegisterStore();
 		RegisterJournal();
+		RegisterDials();
+		RegisterDeleteSaves();
 	}
 
 	static void Prefab( string strPath, Func<GameObject> make ) {

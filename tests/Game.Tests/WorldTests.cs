@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// World objects: shots at what the game makes shootable, a queued element move run to its end.
+public class WorldTests
+{
+    static GameStateMachine Machine => WestOfLoathing.instance.state_machine;
+
+    static void Until(Func<bool> f, int cMax = 600)
+    {
+        for (int i = 0; i < cMax && !f(); i++) StandIn.Frame();
+        Assert.True(f());
+    }
+
+    static void ToTitle()
+    {
+        TestGame.Boot();
+        Until(() => Machine != null && Machine.IsState(TitleStateWaa.NAME) && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad);
+        StandIn.Frame();    // the signs' Start
+    }
+
+    // From the title, a new game teleported into the area, its title card (if any) dismissed.
+    static void InArea(string strWaa)
+    {
+        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null));
+        Waa.TeleportToWaa(strWaa);
+        Until(() => Waa.instance.waaid == strWaa && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading);
+        if (TopTitlePopup.instance.isTriggered)
+        {
+            StandIn.SetKey(KeyCode.Space, true);
+            StandIn.Frame();
+            StandIn.SetKey(KeyCode.Space, false);
+            StandIn.Frame();
+        }
+    }
+
+    // The main camera's ray through the shootable's local point, as a click there would cast it.
+    static void ShootAt(Shootable shootable, Vector2 posLocal)
+    {
+        var cam = Camera.main;
+        Shootable.ShootAt(cam.ScreenPointToRay(cam.WorldToScreenPoint(shootable.transform.TransformPoint(posLocal))));
+    }
+
+    [Fact]
+    public void ATitleSignIsHitInsideItsOutlineOnlyAndASpriteElementOnItsTriangles()
+    {
+        ToTitle();
+        var hits = new List<string>();
+        Action<string> onHit = hits.Add;
+        SignSwing.onHit += onHit;
+        try
+        {
+            var sign = Waa.instance.GetComponentsInChildren<SignSwing>().First(s => s.uiName == "options").GetComponent<Shootable>();
+            ShootAt(sign, new Vector2(0, 45));       // just above the top edge (y 40)
+            ShootAt(sign, new Vector2(-105, 0));     // just left of it
+            Assert.Empty(hits);
+            ShootAt(sign, new Vector2(95, 35));      // just inside a corner
+            Assert.Equal(new[] { "options" }, hits);
+        }
+        finally { SignSwing.onHit -= onHit; }
+        Until(() => Machine.IsState(OptionsState.NAME));
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
+    public void ASpriteElementIsShotOnItsTrianglesAndThePlayerWalksOverToUseIt()
+    {
+        ToTitle();
+        // An element drawn with a sprite (the map's icon art) gets its sprite's triangles to be shot on.
+        ModelManager.Instance.Parse(@"{ ""waas"": { ""v_range"": { ""width"": 1, ""startxy"": ""100,60"", ""elements"": {
+                ""v_target"": { ""x"": 300, ""z"": 60, ""asset"": ""map_icon"", ""width"": 20, ""height"": 20, ""script"": ""v_target"" } } } },
+            ""scripts"": { ""v_target"": { ""start"": [ [""addflag"", ""v_used""] ] } } }");
+        InArea("v_range");
+        var shootable = Waa.instance.ElementForId("v_target").GetComponentInChildren<Shootable>();
+        Bounds bounds = shootable.localBounds;
+
+        ShootAt(shootable, bounds.max + Vector3.right);
+        for (int i = 0; i < 120; i++) StandIn.Frame();
+        Assert.Equal(0, MPlayer.instance.GetInt("v_used", 0));
+
+        ShootAt(shootable, bounds.center);
+        Until(() => MPlayer.instance.GetInt("v_used", 0) == 1);
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
+    public void AQueuedElementMoveRunsToItsEndBeforeTheNextQueuedLine()
+    {
+        ToTitle();
+        ModelManager.Instance.Parse(@"{ ""scripts"": { ""v_move"": { ""start"": [
+            [""queue""], [""moveelement"", ""crate,1000,60""], [""queue""], [""addflag"", ""v_moved""] ] } } }");
+        InArea("town");
+        var crate = Waa.instance.ElementForId("crate");
+        Vector3 posStart = crate.transform.position;
+
+        new ScriptContext("v_move", MPlayer.instance).Run();
+        Vector3? posAtFlag = null;
+        var aryX = new List<float>();
+        Until(() => {
+            aryX.Add(crate.transform.position.x);
+            if (posAtFlag == null && MPlayer.instance.GetInt("v_moved", 0) == 1) posAtFlag = crate.transform.position;
+            return !ScriptQueue.hasQueue;
+        });
+        // 100 units at the default 100 a second, a step a frame; the flag only once it arrived.
+        Assert.Equal(new Vector3(1000, posStart.y, 90), crate.transform.position);
+        Assert.Equal(crate.transform.position, posAtFlag);
+        Assert.True(aryX.Count(x => x > posStart.x && x < 1000) > 30);
+        Assert.False(crate.GetComponentInChildren<BodyBuilder>().FAnimatorBool("walk"));
+        Assert.Empty(StandIn.exceptions);
+    }
+}
