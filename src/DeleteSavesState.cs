@@ -26,10 +26,12 @@ public class DeleteSavesState : GameState {
 		}
 	}
 
+	// Under the title the title itself, entered again, sees the saves gone and reloads; a new
+	// title state would not reload the title area it is already in.
 	void OnCloseUI() {
 		bool fDeleted = m_ui.deletedSaves;
 		PopSelf();
-		if( fDeleted ) {
+		if( fDeleted && !WestOfLoathing.instance.state_machine.IsState( TitleStateWaa.NAME ) ) {
 			WestOfLoathing.instance.ReturnToTitle();
 		}
 	}

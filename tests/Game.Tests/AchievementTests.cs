@@ -6,13 +6,17 @@ using Galaxy.Api;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 public class AchievementTests
 {
-    // The platform down and the achievements machine fresh, as before a process starts it.
+    // The platform down, its achievements (kept for a run) and the achievements machine fresh, as
+    // before a process starts it.
     static void NewProcess()
     {
         Platform.OnShutdown();
+        ((System.Collections.IDictionary)typeof(IStats).GetField("unlocked", BindingFlags.NonPublic | BindingFlags.Instance)
+            .GetValue(GalaxyInstance.Stats())).Clear();
         typeof(Achievements).GetField("s_ach", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
@@ -32,24 +36,13 @@ public class AchievementTests
         return fUnlocked;
     }
 
-    static void Until(Func<bool> f)
-    {
-        for (int i = 0; i < 600 && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
     static string PopupText() => string.Join("\n", Popup.instance.GetComponentsInChildren<Text>().Select(t => t.text));
 
     [Fact]
     public void ASignInPlayGrantsItsAchievementAndTellsWhatIsUnlocked()
     {
         NewProcess();
-        TestGame.Boot();
-        Until(() => WestOfLoathing.instance != null && WestOfLoathing.instance.state_machine.IsState(TitleStateWaa.NAME));
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null));
-        Until(() => WestOfLoathing.instance.state_machine.IsState(ChooseClassState.NAME));
-        UI.instance.GetComponentsInChildren<Button>().First(b => b.name == "moxie").OnPointerClick(null);
-        Until(() => WestOfLoathing.instance.state_machine.IsState(GameplayState.NAME) && !FadeState.isFading);
+        NewGame("moxie");
         Assert.False(FInGalaxy("ach_sign_reader"));
         var sign = Waa.instance.ElementForId("ach_sign").GetComponentInChildren<Shootable>();
 
@@ -58,9 +51,7 @@ public class AchievementTests
         Assert.Contains("Achievement Sharpshooter (never granted): locked.", PopupText());
         Assert.True(FInGalaxy("ach_sign_reader"));
 
-        StandIn.SetKey(KeyCode.DownArrow, true);                            // a step away, and back
-        StandIn.Frame();
-        StandIn.SetKey(KeyCode.DownArrow, false);
+        Press(KeyCode.DownArrow, cAfter: 0);                                // a step away, and back
         sign.FakeOnShoot();
         Until(() => PopupText().Contains("Sign Reader was unlocked already. Granting it again."));
         Assert.Contains("Achievement Sign Reader: unlocked.", PopupText());

@@ -1,20 +1,16 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 public class BootTests
 {
-    static bool AtTitle() =>
-        WestOfLoathing.instance != null && WestOfLoathing.instance.state_machine.IsState(TitleStateWaa.NAME)
-        && Waa.instance != null && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad;
-
     [Fact]
     public void BootReachesTheTitleScreenWithItsSigns()
     {
         TestGame.Boot();
-        for (int i = 0; i < 300 && !AtTitle(); i++) StandIn.Frame();
+        Until(AtTitle, 300);
 
-        Assert.True(AtTitle());
         Assert.Empty(StandIn.exceptions);
         Assert.Null(GameObject.Find("Bootstraps"));                      // startup done, boot scene gone
         Assert.NotNull(GameObject.Find("input_manager(Clone)"));

@@ -4,13 +4,10 @@ using System.Reflection;
 using Galaxy.Api;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 public class BundleTests
 {
-    static bool AtTitle() =>
-        WestOfLoathing.instance != null && WestOfLoathing.instance.state_machine.IsState(TitleStateWaa.NAME)
-        && Waa.instance != null && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad;
-
     // Boots to the title with an empty streaming assets folder, returning what was logged.
     static string BootWithNoBundles(Action atTitle = null)
     {
@@ -23,8 +20,7 @@ public class BundleTests
         try
         {
             TestGame.Boot(false);
-            for (int i = 0; i < 300 && !AtTitle(); i++) StandIn.Frame();
-            Assert.True(AtTitle());
+            Until(AtTitle, 300);
             atTitle?.Invoke();
         }
         finally
@@ -69,14 +65,13 @@ public class BundleTests
                 Assert.True(WestOfLoathing.instance.state_machine.IsState(ConfirmState.NAME));
                 Assert.Equal("New stuff!", GameObject.Find("confirm_dialog(Clone)").GetComponent<ConfirmDialog>().titleText.text);
                 GameObject.Find("yes").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-                for (int i = 0; i < 100 && !AtTitle(); i++) StandIn.Frame();
+                Until(AtTitle, 100);
 
-                Assert.True(AtTitle());
                 Assert.NotNull(ModelManager.GetItem("bt_house_key"));       // the new content is in
                 Assert.NotNull(ModelManager.GetWaa("title_screen"));        // and the rest reloaded
                 Assert.True(ModelManager.Instance.loadCount > cLoad);
                 Assert.False(DLC.FIsDlcChanged());                          // no second prompt
-                for (int i = 0; i < 10; i++) StandIn.Frame();
+                Frames(10);
                 Assert.True(AtTitle());
             }
             finally

@@ -1,29 +1,14 @@
-using System;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
+using static TestGame;
 
 // Fights started by a script in the first area, played with the combat keys and clicks.
 public class CombatTests
 {
     static CombatManager Cm => CombatManager.instance;
 
-    static void Until(Func<bool> f)
-    {
-        for (int i = 0; i < 600 && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
-    static void Frames(int c) { for (int i = 0; i < c; i++) StandIn.Frame(); }
-
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Frame(); StandIn.SetKey(key, false); StandIn.Frame(); }
-
-    static void Click(GameObject gobj) => ExecuteEvents.Execute(gobj, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-
-    static void ClickTile(int gridpos) => Waa.instance.ElementForId("grid_" + gridpos).GetComponentInChildren<Shootable>().FakeOnShoot();
-
-    static bool Settled() => Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad;
+    static void ClickTile(int gridpos) => ShootElement("grid_" + gridpos);
 
     // The player's turn: the action buttons take input.
     static bool PlayerTurn() => Cm != null && CombatActionButton.selected != null && Cm.playerActionGroup.interactable;
@@ -41,7 +26,7 @@ public class CombatTests
     static void Fight(string strScript, string strState, string strData = null, float combatSpeed = 1)
     {
         TestGame.Boot();
-        Until(() => WestOfLoathing.instance != null && WestOfLoathing.instance.state_machine.IsState(TitleStateWaa.NAME) && Settled());
+        Until(AtTitle);
         WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null));
         MPlayer.instance.SetString(MPlayer.KEY_CLASS_STAT, "muscle");
         Until(() => Waa.instance.waaid == "homestead" && Settled());

@@ -2,34 +2,22 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 // The town safe's promptdials: two dials turned by the arrow keys and a dial's own button, submitted
 // with Return; the chosen combination reaches the script's branch, though the script opened with the
 // dials and said nothing before them.
 public class DialsTests
 {
-    static void Press(KeyCode key)
-    {
-        StandIn.SetKey(key, true);
-        StandIn.Frame();
-        StandIn.SetKey(key, false);
-        StandIn.Frame();
-    }
-
-    static string[] Lines(Component c) =>
-        c.GetComponentsInChildren<Text>().Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
-
     [Fact]
     public void TheSafesDialsTurnByKeysAndButtonsAndTheCombinationOpensIt()
     {
         TestGame.Boot();
-        for (int i = 0; i < 300 && !(WestOfLoathing.instance != null && WestOfLoathing.instance.state_machine.IsState(TitleStateWaa.NAME) && Waa.instance.isLoaded); i++) StandIn.Frame();
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 0, null));
-        Waa.TeleportToWaa("town");
-        for (int i = 0; i < 300 && (Waa.instance.waaid != "town" || Waa.instance.isLoadingOrGoingToLoad || FadeState.isFading); i++) StandIn.Frame();
+        Until(AtTitle, 300);
+        NewGameIn("town", meat: 0);
         Press(KeyCode.Space);
 
-        Waa.instance.ElementForId("safe").GetComponentInChildren<Shootable>().FakeOnShoot();
+        ShootElement("safe");
         Dials dials = null;
         for (int i = 0; i < 400 && (dials = UI.instance.GetComponentInChildren<Dials>()) == null; i++) StandIn.Frame();
         Assert.Equal(new[] { "A safe with two dials. Someone scratched 3-1 on its side.", "0", "0", "OK" }, Lines(dials));

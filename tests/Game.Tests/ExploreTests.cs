@@ -1,30 +1,16 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 public class ExploreTests
 {
-    static void Frames(int c) { for (int i = 0; i < c; i++) StandIn.Frame(); }
-
-    static void Press(KeyCode key, int cFrame = 1)
-    {
-        StandIn.SetKey(key, true);
-        Frames(cFrame);
-        StandIn.SetKey(key, false);
-        StandIn.Frame();
-    }
-
-    static string[] Lines(Component dialog) =>
-        dialog.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
-
     [Fact]
     public void WalkingIntoASignPopsItUpAndTheSheriffsChoiceMakesADeputy()
     {
         TestGame.Boot();
-        for (int i = 0; i < 300 && !(WestOfLoathing.instance != null && WestOfLoathing.instance.state_machine.IsState(TitleStateWaa.NAME) && Waa.instance.isLoaded); i++) StandIn.Frame();
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null));
-        Waa.TeleportToWaa("town");
-        for (int i = 0; i < 300 && (Waa.instance.waaid != "town" || Waa.instance.isLoadingOrGoingToLoad || FadeState.isFading); i++) StandIn.Frame();
+        Until(AtTitle, 300);
+        NewGameIn("town");
 
         // The area's onenter shows its title card until a key is pressed.
         Assert.Equal(new[] { "DUSTY GULCH", "[1]", "Press any key" }, Lines(TopTitlePopup.instance));
@@ -37,7 +23,7 @@ public class ExploreTests
         Assert.Equal(new[] { "Dusty Gulch. Pop. 12." }, Lines(Popup.instance));
 
         // A click on the sheriff walks there; his script opens the dialog, and option 1 swears the player in.
-        Waa.instance.ElementForId("sheriff").GetComponentInChildren<Shootable>().FakeOnShoot();
+        ShootElement("sheriff");
         for (int i = 0; i < 300 && !Dialog.instance.isTriggered; i++) StandIn.Frame();
         Assert.Equal("Ask for a job", Lines(Dialog.instance)[2]);
         Press(KeyCode.Alpha1);

@@ -1,35 +1,22 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 // The inventory, the character sheet and skill levels, played from a new game: the first I opens
 // the bag with the starting kit (a book that teaches the hat slot, two hats, a skill per class).
 public class InventoryTests
 {
-    static GameStateMachine Machine => WestOfLoathing.instance.state_machine;
-
     // A new game in the first area, class muscle picked, the inventory opened by its key and closed.
     static void NewGameWithKit()
     {
-        TestGame.Boot();
-        for (int i = 0; i < 300 && !(Machine != null && Machine.IsState(TitleStateWaa.NAME) && !Waa.instance.isLoadingOrGoingToLoad); i++) StandIn.Frame();
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null));
-        for (int i = 0; i < 300 && !Machine.IsState(ChooseClassState.NAME); i++) StandIn.Frame();
-        Click("muscle");
-        for (int i = 0; i < 300 && !(Machine.IsState(GameplayState.NAME) && !FadeState.isFading && !Waa.instance.isLoadingOrGoingToLoad); i++) StandIn.Frame();
+        NewGame();
         Key(KeyCode.I);
         Assert.True(Machine.IsState(InventoryState.NAME));
     }
 
-    static void Key(KeyCode key)
-    {
-        StandIn.SetKey(key, true);
-        StandIn.Frame();
-        StandIn.SetKey(key, false);
-        for (int i = 0; i < 10; i++) StandIn.Frame();
-    }
+    static void Key(KeyCode key) => Press(key, cAfter: 10);
 
     // A pointer click on the active object of that name, as the host does.
     static void Click(string name)
@@ -37,7 +24,7 @@ public class InventoryTests
         GameObject gobj = null;
         foreach (var root in StandIn.roots) if (gobj == null) gobj = Find(root, name);
         Assert.NotNull(gobj);
-        ExecuteEvents.Execute(gobj, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        TestGame.Click(gobj);
         StandIn.Frame();
     }
 
@@ -135,7 +122,7 @@ public class InventoryTests
         Assert.Equal("20", lines["Hexing"].upgradeCostText.text);
         Assert.False(lines["Hexing"].upgradeButton.interactable);
         Assert.True(lines["Brawling"].upgradeButton.interactable);
-        ExecuteEvents.Execute(lines["Brawling"].upgradeButton.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+        TestGame.Click(lines["Brawling"].upgradeButton.gameObject);
         Assert.Equal(2, player.NSkillLevel("skill_brawl"));
         Assert.Equal(0, player.xp);
         Assert.False(lines["Brawling"].upgradeButton.gameObject.activeSelf);   // maxed out

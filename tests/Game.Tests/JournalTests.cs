@@ -1,29 +1,17 @@
-using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 // The journal: the deed and the well in the first area each add an entry (a permaflag) and offer
 // to read the journal, whose screen runs the journal script, a line per entry set.
 public class JournalTests
 {
-    static GameStateMachine Machine => WestOfLoathing.instance.state_machine;
-
-    static void Until(Func<bool> f)
-    {
-        for (int i = 0; i < 600 && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Frame(); StandIn.SetKey(key, false); StandIn.Frame(); }
-
-    static string[] Lines(Component c) => c.GetComponentsInChildren<Text>().Select(t => t.text).Where(s => !string.IsNullOrEmpty(s)).ToArray();
-
     // The element's dialog, then its first option: read the journal.
     static string[] AddAndRead(string strElement)
     {
-        Waa.instance.ElementForId(strElement).GetComponentInChildren<Shootable>().FakeOnShoot();
+        ShootElement(strElement);
         Until(() => Dialog.instance.isTriggered);
         var aStrDialog = Lines(Dialog.instance);
         Press(KeyCode.Alpha1);
@@ -36,12 +24,7 @@ public class JournalTests
     [Fact]
     public void AnEntryAddedByScriptShowsInTheJournalOnceAndStays()
     {
-        TestGame.Boot();
-        Until(() => Machine != null && Machine.IsState(TitleStateWaa.NAME) && !Waa.instance.isLoadingOrGoingToLoad);
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null));
-        Until(() => Machine.IsState(ChooseClassState.NAME));
-        UI.instance.GetComponentsInChildren<Button>().First(b => b.name == "muscle").OnPointerClick(null);
-        Until(() => Machine.IsState(GameplayState.NAME) && !FadeState.isFading && !Waa.instance.isLoadingOrGoingToLoad);
+        NewGame();
 
         Assert.Contains("Your journal has a new entry.", AddAndRead("journal_deed"));
         Assert.Equal("1", MPlayer.instance.permaflags.GetString("journal_journal_deed", null));

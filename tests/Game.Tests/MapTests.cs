@@ -1,50 +1,21 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 // Map travel: the frontier map (M) from a new game's homestead, the horse's path around the
 // ridge, the camp a wander ends at, and the path finder under them.
 public class MapTests
 {
-    static GameStateMachine Machine => WestOfLoathing.instance.state_machine;
-
     static MapScroll Map => UI.instance.GetComponentInChildren<MapScroll>();
-
-    static void Until(Func<bool> f, int cMax = 1500)
-    {
-        for (int i = 0; i < cMax && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
-    static bool InArea(string strWaa) =>
-        Machine.IsState(GameplayState.NAME) && Waa.instance.waaid == strWaa && Waa.instance.isLoaded
-        && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading;
-
-    static void Click(string strName) =>
-        UI.instance.GetComponentsInChildren<Button>().First(b => b.name == strName).OnPointerClick(null);
 
     // The map opened by its key, its icons placed.
     static void OpenMap()
     {
-        StandIn.SetKey(KeyCode.M, true);
+        Press(KeyCode.M, cAfter: 0);
+        Until(() => Map != null && Map.GetComponentInChildren<MapIcon>() != null, 1500);
         StandIn.Frame();
-        StandIn.SetKey(KeyCode.M, false);
-        Until(() => Map != null && Map.GetComponentInChildren<MapIcon>() != null);
-        StandIn.Frame();
-    }
-
-    // A new game in the homestead, class chosen.
-    static void NewGame()
-    {
-        TestGame.Boot();
-        Until(() => Machine != null && Machine.IsState(TitleStateWaa.NAME) && !Waa.instance.isLoadingOrGoingToLoad);
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null));
-        Until(() => Machine.IsState(ChooseClassState.NAME));
-        Click("muscle");
-        Until(() => InArea("homestead"));
     }
 
     [Fact]
@@ -56,7 +27,7 @@ public class MapTests
         Assert.Equal(new[] { "homestead", "town" }, aryIcon.Where(m => m.gameObject.activeSelf).Select(m => m.name));
         Assert.False(aryIcon.First(m => m.name == "mesa").gameObject.activeSelf);   // locked until mapunlock
 
-        Click("town");
+        ClickButton("town");
         var aryPrint = new List<Vector2>();
         for (int i = 0; i < 1500 && Map != null; i++) {
             StandIn.Frame();
@@ -66,7 +37,7 @@ public class MapTests
         // (a print steps a little to the side of the path, which keeps 1 off the ridge).
         Assert.Contains(aryPrint, p => p.x > 450 && p.x < 550);
         Assert.DoesNotContain(aryPrint, p => p.x > 450 && p.x < 550 && p.y > 114);
-        Until(() => InArea("town"));
+        Until(() => InArea("town"), 1500);
         Assert.Equal("town", MPlayer.instance.GetString("travelto"));
         Assert.Empty(StandIn.exceptions);
     }
@@ -93,22 +64,22 @@ public class MapTests
     {
         NewGame();
         OpenMap();
-        Click("wander");
+        ClickButton("wander");
         Vector3 posCamp = Vector3.zero;
         for (int i = 0; i < 1500 && Map != null; i++) {
             var micon = Map.GetComponentsInChildren<MapIcon>().FirstOrDefault(m => m.name == "camp");
             if (micon != null) posCamp = micon.transform.localPosition;
             StandIn.Frame();
         }
-        Until(() => InArea("camp"));
+        Until(() => InArea("camp"), 1500);
         Assert.NotEqual(Vector3.zero, posCamp);
 
         // The arrival saved the game; it is loaded from the title.
         string strSave = MPlayer.instance.permaflags.GetString("LAST_SAVED", null);
         WestOfLoathing.instance.ReturnToTitle();
-        Until(() => Machine.IsState(TitleStateWaa.NAME) && !Waa.instance.isLoadingOrGoingToLoad);
+        Until(() => Machine.IsState(TitleStateWaa.NAME) && !Waa.instance.isLoadingOrGoingToLoad, 1500);
         WestOfLoathing.instance.StartGameplay(strSave);
-        Until(() => InArea("camp"));
+        Until(() => InArea("camp"), 1500);
         OpenMap();
         var miconLoaded = Map.GetComponentsInChildren<MapIcon>().First(m => m.name == "camp");
         Assert.Equal(posCamp, miconLoaded.transform.localPosition);

@@ -4,27 +4,16 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 // The title's new game: the character creator's gallery, the name prompt, the save it writes, the
 // first area and the class choice, played as the player would.
 public class NewGameTests
 {
-    static WestOfLoathing Wol => WestOfLoathing.instance;
-
-    static bool Settled() => Waa.instance != null && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad;
-
-    static void Until(Func<bool> f)
-    {
-        for (int i = 0; i < 600 && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
-    static void Frames(int c) { for (int i = 0; i < c; i++) StandIn.Frame(); }
-
     static void Shoot(string strName) =>
         Waa.instance.GetComponentsInChildren<Shootable>().First(s => s.name.Replace("(Clone)", "") == strName).FakeOnShoot();
 
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Frame(); StandIn.SetKey(key, false); }
+    static void Press(KeyCode key) => TestGame.Press(key, cAfter: 0);
 
     static CharacterCreatorShootingGallery Gallery => Waa.instance.GetComponentInChildren<CharacterCreatorShootingGallery>();
 
@@ -33,7 +22,7 @@ public class NewGameTests
     {
         SignSwing.onHit = null;                 // a title of an earlier boot in this process still listens
         TestGame.Boot();
-        Until(() => Wol != null && Wol.state_machine.IsState(TitleStateWaa.NAME) && Settled());
+        Until(AtTitle);
         Frames(1);
         Shoot("new_game");
         Until(() => Wol.state_machine.IsState(CreateCharacterStateWaa.NAME));
@@ -86,7 +75,7 @@ public class NewGameTests
         PlayToTheFirstArea();
         Until(() => Wol.state_machine.IsState(ChooseClassState.NAME));
 
-        UI.instance.GetComponentsInChildren<Button>().First(b => b.name == "mysticality").OnPointerClick(null);
+        ClickButton("mysticality");
         Frames(1);
         Assert.Equal("mysticality", MPlayer.instance.GetString(MPlayer.KEY_CLASS_STAT));
         Assert.True(Wol.state_machine.IsState(GameplayState.NAME));

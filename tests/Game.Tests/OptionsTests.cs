@@ -1,45 +1,33 @@
-using System;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
+using static TestGame;
 
 // The options screens played as the player would: the options sign or Escape, the sliders by the UI
 // keys, the buttons, dropdown items and key rows by a click.
 public class OptionsTests
 {
-    static WestOfLoathing Wol => WestOfLoathing.instance;
-
-    static bool Settled() => Waa.instance != null && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad;
-
-    static void Until(Func<bool> f)
-    {
-        for (int i = 0; i < 600 && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
-    static void Frames(int c) { for (int i = 0; i < c; i++) StandIn.Frame(); }
-
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Frame(); StandIn.SetKey(key, false); }
+    static void Press(KeyCode key) => TestGame.Press(key, cAfter: 0);
 
     // A click on the first active object of that name on the UI, as the host's "click"; then a frame.
     static void Click(string strName)
     {
         var gobj = UI.instance.GetComponentsInChildren<Transform>().First(x => x.name == strName || x.name == strName + "(Clone)").gameObject;
-        Assert.True(ExecuteEvents.Execute(gobj, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler));
+        Assert.True(TestGame.Click(gobj));
         StandIn.Frame();
     }
 
     static void ToTitle(bool fFresh = true)
     {
         TestGame.Boot(fFresh);
-        Until(() => Wol != null && Wol.state_machine.IsState(TitleStateWaa.NAME) && Settled());
+        Until(AtTitle);
         Frames(2);
     }
 
+    // The sign shot, then the state it leads to.
     static void ShootSign(string strName)
     {
-        Waa.instance.GetComponentsInChildren<SignSwing>().First(s => s.uiName == strName).GetComponent<Shootable>().FakeOnShoot();
+        TestGame.ShootSign(strName);
         Until(() => Wol.state_machine.IsState(strName == "options" ? OptionsState.NAME : GameplayState.NAME));
         Frames(2);
     }

@@ -7,31 +7,18 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 // Saves, continue, the load menu, deleting a save, autosave and permaflags, through the running game.
 public class SaveTests
 {
-    static WestOfLoathing Wol => WestOfLoathing.instance;
-
-    static bool AtTitle() =>
-        Wol != null && Wol.state_machine.IsState(TitleStateWaa.NAME)
-        && Waa.instance != null && Waa.instance.waaid == "title_screen" && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad;
-
     // In gameplay, in the area it asks for, the area up.
     static bool InGame() =>
         Wol.state_machine.HasState(GameplayState.NAME) && PlayerController.instance != null
         && Waa.instance.waaid == Waa.waareqTeleport.waaid && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad;
 
-    static void Until(Func<bool> f)
-    {
-        for (int i = 0; i < 600 && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
     // The title up, its signs started.
-    static void Title() { Until(AtTitle); StandIn.Frame(); }
-
-    static void Frames(int c) { for (int i = 0; i < c; i++) StandIn.Frame(); }
+    static void Title() { Until(() => AtTitle() && Waa.instance.waaid == "title_screen"); StandIn.Frame(); }
 
     static string SavePath(string strSave) => Path.Combine(SavedGame.strSavePath, strSave + ".json");
 
@@ -46,13 +33,10 @@ public class SaveTests
 
     static void ToTitle() { Wol.ReturnToTitle(); Title(); }
 
-    static void Shoot(string strSign) =>
-        Waa.instance.GetComponentsInChildren<SignSwing>().First(s => s.uiName == strSign).GetComponent<Shootable>().FakeOnShoot();
-
     // A click, then a frame (as the host does).
     static void Click(string strName)
     {
-        UI.instance.GetComponentsInChildren<Button>().First(b => b.name == strName && b.gameObject.activeInHierarchy).OnPointerClick(null);
+        ClickButton(strName);
         StandIn.Frame();
     }
 
@@ -76,21 +60,19 @@ public class SaveTests
         Assert.Equal(3, MPlayer.instance.permaflags.GetInt("save_perma", 0));
         Assert.Equal(new[] { "new_game", "continue", "load", "options", "quit" },
             Waa.instance.GetComponentsInChildren<SignSwing>().Select(s => s.uiName));
-        StandIn.SetKey(KeyCode.C, true);
-        StandIn.Frame();
-        StandIn.SetKey(KeyCode.C, false);
+        Press(KeyCode.C, cAfter: 0);
         Until(InGame);
         Assert.Equal("Ada Smith", MPlayer.instance.name);
         Assert.Equal(new Vector3(420, 0, 30), PlayerController.instance.transform.position);
 
         ToTitle();
-        Shoot("load");
+        ShootSign("load");
         Until(() => Wol.state_machine.IsState(LoadState.NAME));
         Assert.Equal(new[] { "Ada Smith\nPlayed 00:00:00", "Bob Earp\nPlayed 00:00:00" }, Rows());
         Click("Bob Earp");
         Title();
         Assert.Equal(strBob, SavedGame.StrLastSaved());
-        Shoot("continue");
+        ShootSign("continue");
         Until(InGame);
         Assert.Equal("Bob Earp", MPlayer.instance.name);
         Assert.True(File.Exists(SavePath(strAda)));
@@ -106,7 +88,7 @@ public class SaveTests
         var strAda = SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null);
         TestGame.Boot(false);
         Title();
-        Shoot("load");
+        ShootSign("load");
         Until(() => Wol.state_machine.IsState(LoadState.NAME));
 
         Click("delete");                                             // the first row: Ada
@@ -152,7 +134,7 @@ public class SaveTests
         Assert.Empty(MPlayer.instance.items);
         var abSave = File.ReadAllBytes(strSave);
         using (var gz = new GZipStream(File.Create(strSave), CompressionLevel.Optimal)) gz.Write(abSave);   // read back gzipped too
-        Shoot("continue");
+        ShootSign("continue");
         Until(InGame);
 
         var jsAfter = MPlayer.instance.Serialize();
@@ -207,7 +189,7 @@ public class SaveTests
         Assert.Equal(tSaved, File.GetLastWriteTimeUtc(strSave));
         Assert.True(File.Exists(strPermaflags));
 
-        Shoot("continue");
+        ShootSign("continue");
         Until(InGame);
         Wol.autoSaveInterval = 1000;
         try
@@ -230,12 +212,12 @@ public class SaveTests
         Title();
         Wol.maxSavedGames = 2;
         SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null);
-        Shoot("new_game");
+        ShootSign("new_game");
         Assert.True(Wol.state_machine.IsState(DelayState.NAME));     // on to the character creator
         ToTitle();
 
         SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null);
-        Shoot("new_game");
+        ShootSign("new_game");
         Assert.True(Wol.state_machine.IsState(ConfirmState.NAME));
         var texts = UI.instance.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
         Assert.Contains("Too many characters!", texts);
@@ -257,7 +239,7 @@ public class SaveTests
         ToTitle();
         SavedGame.SetLastSaved("save-Gone-1");
 
-        Shoot("continue");
+        ShootSign("continue");
         Until(() => Wol.state_machine.IsState(ConfirmState.NAME));
         Assert.Contains(UI.instance.GetComponentsInChildren<Text>(), t => t.text == "Something went wrong!");
         Assert.Equal(strText, File.ReadAllText(strGone));
@@ -265,7 +247,7 @@ public class SaveTests
         Title();
 
         File.WriteAllText(strGone, "{}");                            // no player data
-        Shoot("load");
+        ShootSign("load");
         Until(() => Wol.state_machine.IsState(LoadState.NAME));
         Assert.Equal("Failed to load:\nsave-Gone-1", Rows().Last());
         Assert.Empty(StandIn.exceptions);

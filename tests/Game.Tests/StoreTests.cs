@@ -1,43 +1,22 @@
-using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TestGame;
 
 // The peddler's wagon in the first area: its script stocks the store once (a rope, a lamp and a
 // saddle too dear), gives 40 meat and opens the store; bought, refused, sold and reopened as a
 // player would.
 public class StoreTests
 {
-    static GameStateMachine Machine => WestOfLoathing.instance.state_machine;
-
-    static void Frames(int c) { for (int i = 0; i < c; i++) StandIn.Frame(); }
-
-    static void Until(Func<bool> f)
-    {
-        for (int i = 0; i < 600 && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
-    static void Press(KeyCode key) { StandIn.SetKey(key, true); StandIn.Frame(); StandIn.SetKey(key, false); Frames(5); }
-
-    // A new game in the first area, class muscle picked.
-    static void NewGame()
-    {
-        TestGame.Boot();
-        Until(() => Machine != null && Machine.IsState(TitleStateWaa.NAME) && !Waa.instance.isLoadingOrGoingToLoad);
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null));
-        Until(() => Machine.IsState(ChooseClassState.NAME));
-        UI.instance.GetComponentsInChildren<Button>().First(b => b.name == "muscle").OnPointerClick(null);
-        Until(() => Machine.IsState(GameplayState.NAME) && !FadeState.isFading && !Waa.instance.isLoadingOrGoingToLoad);
-    }
+    static void Press(KeyCode key) => TestGame.Press(key, cAfter: 5);
 
     static NpcStore Screen => UI.instance.GetComponentInChildren<NpcStore>();
 
     // Clicking the wagon walks there and opens the store; its rows are built a frame at a time.
     static void OpenWagon()
     {
-        Waa.instance.ElementForId("store_wagon").GetComponentInChildren<Shootable>().FakeOnShoot();
+        ShootElement("store_wagon");
         Until(() => Machine.IsState(StoreState.NAME));
         Frames(10);
     }

@@ -15,9 +15,9 @@ public class WorldTests
         Assert.True(f());
     }
 
-    static void ToTitle()
+    static void ToTitle(bool fFresh = true)
     {
-        TestGame.Boot();
+        TestGame.Boot(fFresh);
         Until(() => Machine != null && Machine.IsState(TitleStateWaa.NAME) && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad);
         StandIn.Frame();    // the signs' Start
     }
@@ -45,7 +45,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void ATitleSignIsHitInsideItsOutlineOnlyAndASpriteElementOnItsTriangles()
+    public void ATitleSignIsHitInsideItsOutlineOnly()
     {
         ToTitle();
         var hits = new List<string>();
@@ -81,7 +81,7 @@ public class WorldTests
         for (int i = 0; i < 120; i++) StandIn.Frame();
         Assert.Equal(0, MPlayer.instance.GetInt("v_used", 0));
 
-        ShootAt(shootable, bounds.center);
+        ShootAt(shootable, bounds.center);       // on the edge its two triangles share
         Until(() => MPlayer.instance.GetInt("v_used", 0) == 1);
         Assert.Empty(StandIn.exceptions);
     }
@@ -109,6 +109,47 @@ public class WorldTests
         Assert.Equal(crate.transform.position, posAtFlag);
         Assert.True(aryX.Count(x => x > posStart.x && x < 1000) > 30);
         Assert.False(crate.GetComponentInChildren<BodyBuilder>().FAnimatorBool("walk"));
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    static void Click(string strName) =>
+        UI.uiParent.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == strName).OnPointerClick(null);
+
+    [Fact]
+    public void TheDeleteSavesPanelCancelsOrMovesTheSavesAsideAndReturnsToTheTitle()
+    {
+        ToTitle();
+        SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null);
+        ToTitle(false);     // started again with a save
+        Assert.Contains("continue", Waa.instance.GetComponentsInChildren<SignSwing>().Select(s => s.uiName));
+
+        // Both shifts and D are a dev key, and dev keys are off in this build.
+        StandIn.SetKey(KeyCode.LeftShift, true);
+        StandIn.SetKey(KeyCode.RightShift, true);
+        StandIn.Frame();
+        StandIn.SetKey(KeyCode.D, true);
+        StandIn.Frame();
+        foreach (var key in new[] { KeyCode.D, KeyCode.LeftShift, KeyCode.RightShift }) StandIn.SetKey(key, false);
+        Assert.False(Machine.HasState(DeleteSavesState.NAME));
+
+        // What the debug overlay pushes on those keys.
+        Machine.Push(new DeleteSavesState());
+        StandIn.Frame();
+        Click("cancel");
+        Click("close");
+        Assert.True(Machine.IsState(TitleStateWaa.NAME));
+        Assert.Equal(1, SavedGame.saveCount);
+
+        Machine.Push(new DeleteSavesState());
+        StandIn.Frame();
+        Click("delete");
+        Assert.Equal(0, SavedGame.saveCount);
+        var strMoved = Assert.Single(System.IO.Directory.GetFiles(Application.persistentDataPath, "save*.json", System.IO.SearchOption.AllDirectories));
+        Assert.StartsWith("saves_", System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(strMoved)));
+        Click("close");
+        // The title, entered again, reloads without its continue sign.
+        Until(() => Machine.IsState(TitleStateWaa.NAME) && Waa.instance.isLoaded
+            && Waa.instance.GetComponentsInChildren<SignSwing>().Select(s => s.uiName).SequenceEqual(new[] { "new_game", "options", "quit" }));
         Assert.Empty(StandIn.exceptions);
     }
 }
