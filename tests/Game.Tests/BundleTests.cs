@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Galaxy.Api;
 using UnityEngine;
@@ -32,7 +33,7 @@ public class BundleTests
     }
 
     [Fact]
-    public void BootReportsTheMissingBundlesAndGoesOn()
+    public void BootReportsTheMissingBundlesAndReachesTheTitleWithItsSigns()
     {
         string log = BootWithNoBundles();
 
@@ -41,8 +42,16 @@ public class BundleTests
         // The house bundle belongs to a DLC the player doesn't own: skipped, not reported.
         Assert.DoesNotContain("[house]", log);
         Assert.False(DLC.FHasDlc("house"));
-        Assert.NotNull(ModelManager.GetWaa("title_screen"));                // the data still loaded
         Assert.Empty(StandIn.exceptions);
+        Assert.Null(GameObject.Find("Bootstraps"));                      // startup done, boot scene gone
+        Assert.NotNull(GameObject.Find("input_manager(Clone)"));
+        Assert.False(KeyMapping.current.isNull);                         // key mappings from the data
+        Assert.Equal("title_screen", Waa.instance.waaid);
+        Assert.NotNull(UI.instance.GetComponentInChildren<TitleScreenUI>());
+        var signs = Waa.instance.GetComponentsInChildren<SignSwing>().Select(s => s.uiName);
+        Assert.Equal(new[] { "new_game", "options", "quit" }, signs);
+        var labels = Waa.instance.GetComponentsInChildren<TextMesh>().Select(t => t.text);
+        Assert.Equal(new[] { "New Game", "Options", "Quit" }, labels);
     }
 
     [Fact]

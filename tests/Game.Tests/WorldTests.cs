@@ -3,37 +3,25 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 // World objects: shots at what the game makes shootable, a queued element move run to its end.
 public class WorldTests
 {
-    static GameStateMachine Machine => WestOfLoathing.instance.state_machine;
-
-    static void Until(Func<bool> f, int cMax = 600)
-    {
-        for (int i = 0; i < cMax && !f(); i++) StandIn.Frame();
-        Assert.True(f());
-    }
-
     static void ToTitle(bool fFresh = true)
     {
         TestGame.Boot(fFresh);
-        Until(() => Machine != null && Machine.IsState(TitleStateWaa.NAME) && Waa.instance.isLoaded && !Waa.instance.isLoadingOrGoingToLoad);
+        Until(AtTitle);
         StandIn.Frame();    // the signs' Start
     }
 
     // From the title, a new game teleported into the area, its title card (if any) dismissed.
-    static void InArea(string strWaa)
+    static void EnterArea(string strWaa)
     {
-        WestOfLoathing.instance.StartGameplay(SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null));
-        Waa.TeleportToWaa(strWaa);
-        Until(() => Waa.instance.waaid == strWaa && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading);
+        NewGameIn(strWaa);
         if (TopTitlePopup.instance.isTriggered)
         {
-            StandIn.SetKey(KeyCode.Space, true);
-            StandIn.Frame();
-            StandIn.SetKey(KeyCode.Space, false);
-            StandIn.Frame();
+            Press(KeyCode.Space);
         }
     }
 
@@ -73,7 +61,7 @@ public class WorldTests
         ModelManager.Instance.Parse(@"{ ""waas"": { ""v_range"": { ""width"": 1, ""startxy"": ""100,60"", ""elements"": {
                 ""v_target"": { ""x"": 300, ""z"": 60, ""asset"": ""map_icon"", ""width"": 20, ""height"": 20, ""script"": ""v_target"" } } } },
             ""scripts"": { ""v_target"": { ""start"": [ [""addflag"", ""v_used""] ] } } }");
-        InArea("v_range");
+        EnterArea("v_range");
         var shootable = Waa.instance.ElementForId("v_target").GetComponentInChildren<Shootable>();
         Bounds bounds = shootable.localBounds;
 
@@ -92,7 +80,7 @@ public class WorldTests
         ToTitle();
         ModelManager.Instance.Parse(@"{ ""scripts"": { ""v_move"": { ""start"": [
             [""queue""], [""moveelement"", ""crate,1000,60""], [""queue""], [""addflag"", ""v_moved""] ] } } }");
-        InArea("town");
+        EnterArea("town");
         var crate = Waa.instance.ElementForId("crate");
         Vector3 posStart = crate.transform.position;
 
