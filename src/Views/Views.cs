@@ -12,10 +12,10 @@ using UnityEngine;
 public static partial class Views {
 	public const string BOOT_SCENE = "boot";
 	/// <summary>
-	/// The name StartupState asks the asset bundles for; with no bundle here the engine's part
-	/// (the host) loads this view beside the boot scene.
+	/// The main scene, which StartupState asks the asset bundles for; with no bundle here the
+	/// engine's part (the host) loads this view beside the boot scene under this plain name.
 	/// </summary>
-	public const string MAIN_SCENE = "West of Loathing";
+	public const string MAIN_SCENE = "main";
 
 	public static void Register() {
 		StandIn.RegisterScene( BOOT_SCENE, BootScene );
