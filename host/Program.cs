@@ -4,7 +4,8 @@
 //   frames N     run N frames
 //   key K        press KeyCode K for a frame
 //   click NAME   a pointer click on the active object of that name (a button or pointer handler), or a
-//                shot at the Shootable on or under it; then a frame
+//                shot at the Shootable on or under it; then a frame. NAME#N clicks the Nth active object
+//                of that name, in hierarchy order (rows made from one view share a name)
 //   type TEXT    type into the focused InputField; then a frame
 //   screen       print the text of every active Text and TextMesh, in hierarchy order
 //   quit         quit the application
@@ -76,15 +77,16 @@ static class Program {
 		return 0;
 	}
 
-	static GameObject Find( GameObject gobj, string name ) {
+	// The first active object of that name after passing over cSkip others.
+	static GameObject Find( GameObject gobj, string name, ref int cSkip ) {
 		if( !gobj.activeInHierarchy ) {
 			return null;
 		}
 		if( gobj.name == name || gobj.name == name + "(Clone)" ) {
-			return gobj;
+			return cSkip-- == 0 ? gobj : null;
 		}
 		foreach( Transform xfm in gobj.transform ) {
-			var found = Find( xfm.gameObject, name );
+			var found = Find( xfm.gameObject, name, ref cSkip );
 			if( found != null ) {
 				return found;
 			}
@@ -93,9 +95,20 @@ static class Program {
 	}
 
 	// A pointer click on the object's handlers; failing those, the shot a click on it would fire.
+	// Without #N, the first of that name in each root in turn.
 	static bool Click( string name ) {
+		int ich = name.LastIndexOf( '#' );
+		int n = 0;
+		if( ich > 0 && int.TryParse( name.Substring( ich + 1 ), out int nParsed ) && nParsed > 0 ) {
+			name = name.Substring( 0, ich );
+			n = nParsed;
+		}
+		int cSkip = n - 1;
 		foreach( var root in StandIn.roots ) {
-			var gobj = Find( root, name );
+			if( n == 0 ) {
+				cSkip = 0;
+			}
+			var gobj = Find( root, name, ref cSkip );
 			if( gobj == null ) {
 				continue;
 			}
@@ -106,6 +119,9 @@ static class Program {
 			if( shootable != null ) {
 				shootable.FakeOnShoot();
 				return true;
+			}
+			if( n > 0 ) {
+				return false;
 			}
 		}
 		return false;
