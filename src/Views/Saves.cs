@@ -12,13 +12,15 @@ public static partial class Views {
 	}
 
 	/// <summary>
-	/// The rows go under content; back closes the menu without picking.
+	/// The rows go under content; back closes the menu without picking. The context controls, moved
+	/// onto the highlighted row, are what the menu's keys (up, down, confirm, delete) wait for.
 	/// </summary>
 	static GameObject LoadMenuView() {
 		var loadmenu = Go( "load_menu", null, typeof( RectTransform ), typeof( LoadMenu ) ).GetComponent<LoadMenu>();
 		loadmenu.itemPrefab = Resources.Load<LoadMenuItem>( "prefabs/ui/load_menu_item" );
 		loadmenu.contentParent = Go( "content", loadmenu.transform, typeof( RectTransform ) ).transform;
 		ViewButton( "back", loadmenu.transform, loadmenu, "Close", "Back" );
+		loadmenu.contextControls = Go( "context_controls", loadmenu.transform, typeof( RectTransform ) ).transform;
 		return loadmenu.gameObject;
 	}
 
