@@ -78,6 +78,7 @@ public static partial class Views {
 		vid.confirmCountdownText = Text( "countdown", vid.confirmWindow.transform );
 		vid.confirmCountdownFormat = "Keep this resolution? Reverting in {0}";
 		OptButton( "keep_button", "Keep", vid.confirmWindow.transform, vid, "OnConfirm", 1 );
+		vid.contextControl = Go( "context_control", vid.transform, typeof( RectTransform ), typeof( ControlLegend ) ).transform;
 		return vid.gameObject;
 	}
 
@@ -89,6 +90,7 @@ public static partial class Views {
 		Text( "label", kb.gamepadToggle.transform, "Allow gamepad" );
 		OptButton( "remap_button", "Remap keys", xfm, kb, "OnRemapKeys", 2 );
 		kb.closeButton = OptButton( "close_keyboard", "Close", xfm, kb, "OnClose", 3 );
+		kb.contextControl = Go( "context_control", xfm, typeof( RectTransform ), typeof( ControlLegend ) ).transform;
 		return kb.gameObject;
 	}
 
