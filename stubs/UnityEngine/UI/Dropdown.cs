@@ -45,7 +45,8 @@ namespace UnityEngine.UI
         }
 
         // The list is a child "Dropdown List" with its own Canvas and CanvasGroup; under its
-        // "Content" the first child is the inactive item template, then one item per option, top down.
+        // "Content" the first child is the inactive item template, then one item per option, top down,
+        // each as high as the step between them.
         public void Show()
         {
             if (!IsActive() || !IsInteractable() || m_Dropdown != null) return;
@@ -62,6 +63,7 @@ namespace UnityEngine.UI
             {
                 var item = NewChild("Item " + i + ": " + options[i].text, content);
                 item.transform.localPosition = new Vector3(0f, -20f * i, 0f);
+                ((RectTransform)item.transform).sizeDelta = new Vector2(100f, 20f);
                 item.AddComponent<Text>().text = options[i].text;
                 var toggle = item.AddComponent<Toggle>();
                 toggle.isOn = i == m_Value;
