@@ -107,6 +107,43 @@ public class OptionsTests
     }
 
     [Fact]
+    public void TheVideoOptionsGoByTheUIKeys()
+    {
+        ToTitle();
+        ShootSign("options");
+        Click("video_button");
+        var vid = UI.instance.GetComponentInChildren<VideoOptions>();
+        Press(KeyCode.Return);                      // the top row: the resolution list opens
+        Assert.NotNull(vid.resolutionDropdown.dropdown);
+        Press(KeyCode.UpArrow);                     // from 1920x1080 up to 1820x1024
+        Press(KeyCode.Return);
+        Assert.Null(vid.resolutionDropdown.dropdown);
+        for (int i = 0; i < 5; i++) Press(KeyCode.DownArrow);  // fullscreen, quality, night mode, no light flashing, test
+        Press(KeyCode.Return);
+        Assert.True(vid.isTesting);
+        Assert.Equal(1820, Screen.width);
+        Press(KeyCode.Return);                      // kept
+        Assert.Equal(1820, Screen.width);
+        Assert.True(Wol.state_machine.IsState(OptionsState.NAME));
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
+    public void TheKeyboardOptionsChooseAStockMappingByTheUIKeys()
+    {
+        ToTitle();
+        ShootSign("options");
+        Click("keyboard_button");
+        Press(KeyCode.Return);                      // the top row: the mapping list opens
+        Press(KeyCode.DownArrow);                   // from Default down to Arrows
+        Press(KeyCode.Return);
+        Assert.Equal("Arrows", KeyMapping.current.name);
+        Assert.Equal("Arrows", MPlayer.instance.keymapping);
+        Assert.True(Wol.state_machine.IsState(KeyboardOptionsState.NAME));
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
     public void OptionsSurviveARestart()
     {
         ToTitle();

@@ -80,6 +80,29 @@ public class SaveTests
     }
 
     [Fact]
+    public void TheLoadMenuPicksASaveByTheUIKeys()
+    {
+        TestGame.Boot();
+        Title();
+        var strBob = SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null);
+        var strAda = SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null);
+        TestGame.Boot(false);
+        Title();
+        ShootSign("load");
+        Until(() => Wol.state_machine.IsState(LoadState.NAME));
+        Assert.Equal(new[] { "Ada Smith\nPlayed 00:00:00", "Bob Earp\nPlayed 00:00:00" }, Rows());
+        Assert.Equal(strAda, SavedGame.StrLastSaved());             // the highlight starts on the last save
+        Press(KeyCode.DownArrow, cAfter: 0);                         // the second row
+        Press(KeyCode.Return, cAfter: 0);
+        Title();
+        Assert.Equal(strBob, SavedGame.StrLastSaved());
+        ShootSign("continue");
+        Until(() => Wol.state_machine.HasState(GameplayState.NAME) && Settled());
+        Assert.Equal("Bob Earp", MPlayer.instance.name);
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
     public void DeletingASaveAsksFirstAndACancelKeepsIt()
     {
         TestGame.Boot();
