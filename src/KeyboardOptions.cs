@@ -53,7 +53,8 @@ public class KeyboardOptions : MonoBehaviour {
   }
 
   void Update() {
-    if (this.contextControl == null) {
+    // Remap keys and the confirm dialogs stack above this screen; their keys are not this screen's.
+    if (this.contextControl == null || !WestOfLoathing.instance.state_machine.IsState(KeyboardOptionsState.NAME)) {
       return;
     }
     GameObject goDropdown = this.keymapDropdown.dropdown;

@@ -134,6 +134,11 @@ public class OptionsTests
         ToTitle();
         ShootSign("options");
         Click("keyboard_button");
+        Click("remap_button");
+        Press(KeyCode.Return);                      // the remap screen's key, not the list's below it
+        Assert.Null(UI.instance.GetComponentInChildren<KeyboardOptions>().keymapDropdown.dropdown);
+        Press(KeyCode.Escape);
+        Assert.True(Wol.state_machine.IsState(KeyboardOptionsState.NAME));
         Press(KeyCode.Return);                      // the top row: the mapping list opens
         Press(KeyCode.DownArrow);                   // from Default down to Arrows
         Press(KeyCode.Return);
