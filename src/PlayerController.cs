@@ -411,7 +411,6 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 			break;
 		case State.PathWalk:
 			m_path = null;
-			m_elementPathFindTarget = null;
 			break;
 		case State.Hidden:
 			if (bodybuilder != null)

@@ -34,6 +34,23 @@ public class ExploreTests
     }
 
     [Fact]
+    public void AClickOnAnotherElementWhileWalkingRunsItsScriptOnArrival()
+    {
+        TestGame.Boot();
+        Until(AtTitle, 300);
+        NewGameIn("town");
+        Press(KeyCode.Space);
+
+        // On the way to the saloon door, a click on the sheriff: the walk turns to him and his dialog opens there.
+        ShootElement("saloon_door");
+        Frames(20);
+        ShootElement("sheriff");
+        Until(() => Dialog.instance.isTriggered, 300);
+        Assert.Equal("Ask for a job", Lines(Dialog.instance)[2]);
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
     public void IfTakesOneLineAndAnElseOneMoreQueueAndAsideRunTheirLineLater()
     {
         TestGame.MainScene();
