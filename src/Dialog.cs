@@ -1202,7 +1202,7 @@ public class Dialog : MonoBehaviour {
 				string strPromptText = cmd.StrArgRestSay(2);
 				string strPromptSubmit = cmd.StrArgSay(" ");
 				MData dataStateCapturePrompt = ectx.GetNamespace("dialog_state");
-				WestOfLoathing.instance.state_machine.Push(new PromptState(strDefault, strPromptText, strPromptSubmit, (string strResponse) => {
+				WestOfLoathing.instance.state_machine.Push(new PromptState(strPromptSubmit, strDefault, strPromptText, (string strResponse) => {
 					dataStateCapturePrompt.SetString("promptvalue", strResponse);
 					OnButton(strPromptLabel);
 				}));

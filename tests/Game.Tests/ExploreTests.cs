@@ -51,6 +51,22 @@ public class ExploreTests
     }
 
     [Fact]
+    public void TheBarkeepsPromptAsksTheNameAndAnEmptyAnswerGivesTheDefault()
+    {
+        TestGame.Boot();
+        Until(AtTitle, 300);
+        NewGameIn("saloon");
+        Press(KeyCode.Space);
+
+        ShootElement("barkeep");
+        Until(() => UI.instance.GetComponentInChildren<DialogPrompt>() != null, 300);
+        Assert.Equal("The barkeep wipes a glass. \"What do folks call you?\"", UI.instance.GetComponentInChildren<DialogPrompt>().text);
+        Press(KeyCode.Return);
+        Assert.Contains("\"Pleased to meet you, stranger.\"", Lines(Dialog.instance));
+        Assert.Empty(StandIn.exceptions);
+    }
+
+    [Fact]
     public void IfTakesOneLineAndAnElseOneMoreQueueAndAsideRunTheirLineLater()
     {
         TestGame.MainScene();
