@@ -474,7 +474,7 @@ public class NpcStore : MonoBehaviour {
 				nsiSelection.Select();
 				UpdateSelectedItemCountLabel(nsiSelection);
 			} else {
-				HandleSelectItem(null);
+				NpcStoreItem.DeselectAll();
 			}
 			m_fAutoSelect = false;
 		}

@@ -46,6 +46,9 @@ public class StoreTests
         Assert.Empty(Stock(Screen.playerItemParent));
 
         Transact("store_rope", true);
+        // The buy drops the selection, the row's too: a click on the rope left shows it again with its button.
+        Row("store_rope", true).GetComponent<Button>().OnPointerClick(null);
+        Assert.True(Screen.transactButton.gameObject.activeSelf);
         Transact("store_lamp", true);
         Assert.Equal(15, player.meat);
         Assert.Equal(new[] { "store_rope 10 x1", "store_saddle 500 x1" }, Stock(Screen.storeItemParent));
@@ -117,7 +120,7 @@ public class StoreTests
         Assert.Equal(5, MExpression.Evaluate("hasnpcstoreitem(stu_store,town_beans)"));
 
         Transact("store_lamp", true);
-        Press(KeyCode.Return);                  // the lamp row is still the selected one
+        Transact("store_lamp", true);
         Transact("town_beans", true);
         Assert.Equal(11, player.meat);
         Assert.Equal(2, player.CItem("store_lamp"));
