@@ -80,6 +80,17 @@ public class CombatTests
         Assert.Empty(StandIn.exceptions);
     }
 
+    [Fact]
+    public void AFoePunchedToExactlyZeroHpReadsZeroHp()
+    {
+        Fight("t_zero", "start", @"{""scripts"": {""t_zero"": {""start"": [[""initfight""], [""addcombatant"", ""13,bandit""], [""addcombatant"", ""14,bandit""],
+            [""addcombatantproperty"", ""13,maxhp,4""], [""startfight""]]}}}");
+        Press(KeyCode.Return);                  // the punch: 4 of its 4 hp
+        NextTurn();
+        Assert.Equal("bandit: 0 hp\n(a corpse)", Cm.targetDescriptionText.text);
+        Assert.Empty(StandIn.exceptions);
+    }
+
     // The enemies move first: a row shot at the player, a pick of the lowest hp, a ranged shot at the
     // player; then the player's row shot at the boss's row.
     const string RULES = @"{
