@@ -79,8 +79,8 @@ public class SaveTests
         Assert.Empty(StandIn.exceptions);
     }
 
-    [Fact]
-    public void TheLoadMenuPicksASaveByTheUIKeys()
+    // Bob's save, then Ada's, and the game started again with the load menu open on them.
+    static (string, string) LoadMenuOnTwoSaves()
     {
         TestGame.Boot();
         Title();
@@ -90,6 +90,13 @@ public class SaveTests
         Title();
         ShootSign("load");
         Until(() => Wol.state_machine.IsState(LoadState.NAME));
+        return (strBob, strAda);
+    }
+
+    [Fact]
+    public void TheLoadMenuPicksASaveByTheUIKeys()
+    {
+        var (strBob, strAda) = LoadMenuOnTwoSaves();
         Assert.Equal(new[] { "Ada Smith\nPlayed 00:00:00", "Bob Earp\nPlayed 00:00:00" }, Rows());
         Assert.Equal(strAda, SavedGame.StrLastSaved());             // the highlight starts on the last save
         Press(KeyCode.DownArrow, cAfter: 0);                         // the second row
@@ -105,14 +112,7 @@ public class SaveTests
     [Fact]
     public void DeletingASaveAsksFirstAndACancelKeepsIt()
     {
-        TestGame.Boot();
-        Title();
-        var strBob = SavedGame.NewGame("Bob", "Earp", "Bob Earp", false, 100, null);
-        var strAda = SavedGame.NewGame("Ada", "Smith", "Ada Smith", true, 100, null);
-        TestGame.Boot(false);
-        Title();
-        ShootSign("load");
-        Until(() => Wol.state_machine.IsState(LoadState.NAME));
+        var (strBob, strAda) = LoadMenuOnTwoSaves();
 
         Click("delete");                                             // the first row: Ada
         Assert.True(Wol.state_machine.IsState(ConfirmState.NAME));
