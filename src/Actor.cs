@@ -94,7 +94,7 @@ public class Actor : MonoBehaviour, IBodyBuilderController
 			// figure out our puppet offsets
 			m_posLocalPuppetOffset = m_puppet.transform.localPosition;
 			// The puppet's local offset is stored together with the data x offset. UpdateFacing
-			// negates the whole vector when the actor is flipped.
+			// negates only its x component when the actor is flipped.
 			m_posLocalPuppetOffset.x += actor.GetFloat( KEY_X_OFFSET, 0 );
 		}
 
@@ -243,7 +243,7 @@ public class Actor : MonoBehaviour, IBodyBuilderController
 		// here we use puppet to flip
 		if( m_puppet != null ) {
 			m_puppet.flip = fFlip;
-			m_puppet.transform.localPosition = ( fFlip ? -1 : 1 ) * m_posLocalPuppetOffset;
+			m_puppet.transform.localPosition = new Vector3( ( fFlip ? -1 : 1 ) * m_posLocalPuppetOffset.x, m_posLocalPuppetOffset.y, m_posLocalPuppetOffset.z );
 		}
 		else {
 			// non-puppet actors, like the PCItemPuppet and healthbars
