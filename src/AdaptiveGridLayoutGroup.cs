@@ -52,15 +52,15 @@ public class AdaptiveGridLayoutGroup : GridLayoutGroup {
 		// Most cells of at least min size that fit. Example: axis 100, min 10, spacing 5 gives 1 +
 		// floor(90/15) = 7 cells.
 		var count_ideal_min = Mathf.Max( 1, 1 + Mathf.FloorToInt( ( axisSize - min ) / ( min + o_axis ) ) );
-		// Fewest cells that keep each cell near max. With max 20 that gives ceil(80/25) = 4 cells.
-		var count_ideal_max = Mathf.Max( 1, Mathf.CeilToInt( ( axisSize - max ) / ( max + o_axis ) ) );
+		// Fewest cells that keep each cell near max. With max 20 that gives 1 + ceil(80/25) = 5 cells.
+		var count_ideal_max = Mathf.Max( 1, 1 + Mathf.CeilToInt( ( axisSize - max ) / ( max + o_axis ) ) );
 
-		// Sizes from those counts: floor((100-30)/7) = 10 and floor((100-15)/4) = 21.
+		// Sizes from those counts: floor((100-30)/7) = 10 and floor((100-20)/5) = 16.
 		var size_ideal_min = Mathf.Floor( ( axisSize - ( count_ideal_min - 1 ) * o_axis ) / ( count_ideal_min ) );
 		var size_ideal_max = Mathf.Floor( ( axisSize - ( count_ideal_max - 1 ) * o_axis ) / ( count_ideal_max ) );
 
-		// Choose whichever candidate is closer to its own bound; here 10 (distance 0) beats 21
-		// (distance 1).
+		// Choose whichever candidate is closer to its own bound; here 10 (distance 0) beats 16
+		// (distance 4).
 		var size_ideal = Mathf.Abs( size_ideal_min - min ) < Mathf.Abs( size_ideal_max - max ) ? size_ideal_min : size_ideal_max;
 
 		//If we jump the axisMax, clamp it to max
