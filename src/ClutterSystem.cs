@@ -166,8 +166,8 @@ public class ClutterSystem : MonoBehaviour
 					go.layer = WorldConstants.COLLIDER_LAYER;
 				}
 
-				// Waa.instance is not null-checked here, so shadows need a Waa in the scene.
-				if(hasShadows && Waa.instance.spriteShadowPrefab != null)
+				// Shadows are only cast when a Waa is in the scene.
+				if(hasShadows && Waa.instance != null && Waa.instance.spriteShadowPrefab != null)
 				{
 					if(Waa.instance.isDark == true)
 					{
