@@ -1002,10 +1002,13 @@ public class Controls : MonoBehaviour
 			}
 		}
 
-		// Ignoring the gamepad leaves this frame's gamepad keys, down flags and controller
+		// Ignoring the gamepad clears the down flags and leaves gamepad keys and controller
 		// unchanged.
 		if ( m_cIgnoreGamepad > 0 )
+		{
+			m_setKeyDown.Clear();
 			return;
+		}
 
 		if ( !Rewired.ReInput.isReady )
 		{
