@@ -973,8 +973,8 @@ public class Element : MonoBehaviour, IBodyBuilderController
 				return false;
 
 			// Nameless "standard" 1x1 door or transparent square
-			posMax.x = posMin.x + e.GetFloat("width", posMax.x);
-			posMax.z = posMin.z + e.GetFloat("height", posMax.z) * 1.5f;
+			posMax.x = posMin.x + e.GetFloat("width", posMax.x - posMin.x);
+			posMax.z = posMin.z + e.GetFloat("height", posMax.z - posMin.z) * 1.5f;
 
 			if (m_gobjVisual == null)
 				{

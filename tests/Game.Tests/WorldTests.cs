@@ -59,10 +59,12 @@ public class WorldTests
         ToTitle();
         // An element drawn with a sprite (the map's icon art) gets its sprite's triangles to be shot on.
         ModelManager.Instance.Parse(@"{ ""waas"": { ""v_range"": { ""width"": 1, ""startxy"": ""100,60"", ""elements"": {
-                ""v_target"": { ""x"": 300, ""z"": 60, ""asset"": ""map_icon"", ""width"": 20, ""height"": 20, ""script"": ""v_target"" } } } },
+                ""v_target"": { ""x"": 300, ""z"": 60, ""asset"": ""map_icon"", ""width"": 20, ""height"": 20, ""script"": ""v_target"" },
+                ""v_door"": { ""x"": 200, ""z"": 60, ""script"": ""v_target"" } } } },
             ""scripts"": { ""v_target"": { ""start"": [ [""addflag"", ""v_used""] ] } } }");
         EnterArea("v_range");
         var shootable = Waa.instance.ElementForId("v_target").GetComponentInChildren<Shootable>();
+        Assert.Equal(1f, Waa.instance.ElementForId("v_door").width);     // no art, no width: one unit wide wherever it stands
         Bounds bounds = shootable.localBounds;
 
         ShootAt(shootable, bounds.max + Vector3.right);
