@@ -396,14 +396,14 @@ public static class ExtensionMethods
 		int i = 0;
 		while (i < str.Length)
 		{
-			int iMatch = str.IndexOf("\n\n", i);
+			int iMatch = str.IndexOf(sep, i);
 			if (iMatch < 0)
 			{
 				aryStr.Add(str.Substring(i));
 				break;
 			}
 			aryStr.Add(str.Substring(i, iMatch - i));
-			i = iMatch + 2;
+			i = iMatch + sep.Length;
 		}
 
 		return aryStr.ToArray();
