@@ -47,6 +47,7 @@ public class FoleyLoop : StateMachineBehaviour
 			// catches up one play per frame, and an interval of 0 plays every frame.
 			m_tNext += interval;
 			string[] aStr = (switchOnInterior && animator.GetBool("interior")) ? interiorSounds : sounds;
+			if (aStr == null || aStr.Length == 0) return;
 
 			// choose a new sound that isn't the same as last time
 			int n = aStr.Length;
