@@ -282,6 +282,11 @@ public class InventoryItem : MonoBehaviour, IBeginDragHandler, IDragHandler, IEn
             // threshold.
             if (Mathf.Abs(Vector2.Dot(transform.InverseTransformVector(delta), dragAxis)) > liveDragDistanceThresh)
             {
+                if (m_scroll != null)
+                {
+                    // Ends the scroll the ScrollRect was given before the item drag takes over.
+                    m_scroll.OnEndDrag(ped);
+                }
                 m_fDragging = true;
                 if (onDrag != null)
                 {
