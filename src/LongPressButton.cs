@@ -35,6 +35,7 @@ public class LongPressButton : UnityEngine.UI.Button, IPointerDownHandler, IPoin
     }
 
     public override void OnPointerUp(PointerEventData ped) {
+        if (m_tDown == -2f) ped.eligibleForClick = false;
         base.OnPointerUp(ped);
 
         m_tDown = -1f;
@@ -44,7 +45,7 @@ public class LongPressButton : UnityEngine.UI.Button, IPointerDownHandler, IPoin
         if (m_tDown >= 0f) {
             if (Time.realtimeSinceStartup - m_tDown >= longPressTime) {
                 // Reset before invoking so the long press fires only once per hold.
-                m_tDown = -1f;
+                m_tDown = -2f;
                 onLongPress.Invoke();
             }
         }

@@ -51,6 +51,7 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject pointerEnter { get; set; }
+        public bool eligibleForClick { get; set; }
     }
 
     public struct RaycastResult
