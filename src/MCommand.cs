@@ -481,7 +481,7 @@ public class MCommand
 			char ch = strRaw[ich];
 			if(ch == '\"')
 				fInQuote = !fInQuote;
-			else if(ch == ',')
+			else if(ch == ',' && !fInQuote)
 			{
 				cStr++;
 				if(cStr == iStrFirst)
