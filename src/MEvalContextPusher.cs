@@ -45,7 +45,8 @@ public class MEvalContextPusher : IDisposable
 
     ~MEvalContextPusher()
     {
-        this.Dispose();
+        // The context stack is owned by the main thread, so the finalizer pops nothing.
+        context = null;
     }
 
     //  MEvalContextPusher - i m p l e m e n t   I D i s p o s a b l e 
@@ -62,8 +63,7 @@ public class MEvalContextPusher : IDisposable
                 Debug.Log("Evaluation context state is broken");
             }
 
-            // context is cleared before popping, so a second Dispose (for example from the
-            // finalizer after an explicit Dispose) does not pop again.
+            // context is cleared before popping, so a second Dispose does not pop again.
             context = null;
             MEvalContext.Pop();
         }
