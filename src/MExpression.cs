@@ -492,15 +492,21 @@ public class MExpression
 		// find left, op, and right
 		int iCh = 0;
 		int iChOperatorLast = -1;
+		int iChOperatorPrev = -1;
 		int nGroupOperatorLast = -1;
 		if (s_mreArithmetic.FTryMatch(strIn, delegate (char ch, int nGroup) {
-			// Records the rightmost operator so the split is left-associative: "10-2-3" splits at
+			// Records the rightmost lowest-precedence operator ('+' or '-' before '*', '/', '%')
+			// so the split is left-associative: "10-2-3" splits at
 			// the last '-' into "10-2" and "3", giving 5. A '-' right after another operator is a
 			// unary minus and is skipped, so "4*-2" splits at '*'.
-			if (nGroup != 0 && (iChOperatorLast != iCh - 1 || nGroup != 4))
+			if (nGroup != 0 && (iChOperatorPrev != iCh - 1 || nGroup != 4))
 			{
-				nGroupOperatorLast = nGroup;
-				iChOperatorLast = iCh;
+				if (nGroupOperatorLast < 4 || nGroup >= 4)
+				{
+					nGroupOperatorLast = nGroup;
+					iChOperatorLast = iCh;
+				}
+				iChOperatorPrev = iCh;
 			}
 			iCh++;
 		}))
@@ -964,7 +970,7 @@ public class MExpression
 					int nB = EvaluateInternal(args[1]);
 					// Arguments evaluated inside function text are already numbers, because inner
 					// parens were replaced first.
-					n = nA % nB != 0 ? 0 : 1;
+					n = nB != 0 && nA % nB == 0 ? 1 : 0;
 				}
 			break;
 			
@@ -1134,8 +1140,11 @@ public class MExpression
 				nRes = nLeft / nRight;
 			break;
 		case OPERATOR.Modulo:
-			// Modulo by zero is not guarded like division.
-			nRes = nLeft % nRight;
+			// Modulo by zero gives the left operand, as division does.
+			if (nRight == 0)
+				nRes = nLeft;
+			else
+				nRes = nLeft % nRight;
 			break;
 		default:
 			break;

@@ -115,8 +115,10 @@ public class ExploreTests
         Assert.Equal(0, MExpression.Evaluate("0 && 0 || 1"));
         Assert.Equal(1, MExpression.Evaluate("bullets <> 5 && bullets !< 6"));
         Assert.Equal(4, MExpression.Evaluate("max(1,(bullets-2))"));
-        Assert.Equal(20, MExpression.Evaluate("2+3*4"));                     // left to right, no precedence
+        Assert.Equal(14, MExpression.Evaluate("2+3*4"));                     // '*' before '+'
         Assert.Equal(6, MExpression.Evaluate("bullets/0"));
+        Assert.Equal(6, MExpression.Evaluate("bullets%0"));
+        Assert.Equal(0, MExpression.Evaluate("divisible(bullets,0)"));
         Assert.False(new MCondition("bullets>6 || nosuchflag").Evaluate());
     }
 }
