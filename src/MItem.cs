@@ -72,7 +72,7 @@ public class MItem : MData {
             }
             
             // If the string ends inside an unclosed tag the loop exits and 0 is returned.
-            if (str[ich] != '>') {
+            if (ich < str.Length && str[ich] != '>') {
                 return ich;
             }
         }
@@ -102,14 +102,14 @@ public class MItem : MData {
 
         int ich0 = IchSkipNonDisplayed(str0);
         int ich1 = IchSkipNonDisplayed(str1);
-        // The length comes from str0 only; the comparison stops at whichever string runs out
+        // The length covers the longer remainder; the comparison stops at whichever string runs out
         // first.
         return string.Compare(
             str0,
             ich0,
             str1,
             ich1,
-            str0.Length - ich0,
+            System.Math.Max(str0.Length - ich0, str1.Length - ich1),
             System.StringComparison.OrdinalIgnoreCase
         );
     }
