@@ -37,7 +37,7 @@ public class MOptions {
 					bool fAlways = false;
                     bool fTitle = false;
                     bool fCombat = false;
-					for (int i1 = 0; i1 < strArgs.Length; i1++) {
+					for (int i1 = 0; i1 < strArgs.Length && iArg < strArgs.Length; i1++) {
 						if (strArgs [iArg] == "invert") {
 							iArg++;
 							fInvert = true;
@@ -60,13 +60,13 @@ public class MOptions {
 						
 						var strChecked = iArg < strArgs.Length ? strArgs [iArg++] : null;
 						// Surrounding parentheses are stripped: "(Some text)" becomes "Some text".
-						if (strChecked.StartsWith ('(') && strChecked.EndsWith(')')) {
+						if (strChecked != null && strChecked.StartsWith ('(') && strChecked.EndsWith(')')) {
 							strChecked = strChecked.Substring (1, strChecked.Length - 2);
 						}
 						
 						// Without its own value, the unchecked tooltip reuses the checked one.
 						var strUnchecked = iArg < strArgs.Length ? strArgs [iArg++] : strChecked;
-						if (strUnchecked.StartsWith ('(') && strUnchecked.EndsWith (')')) {
+						if (strUnchecked != null && strUnchecked.StartsWith ('(') && strUnchecked.EndsWith (')')) {
 							strUnchecked = strUnchecked.Substring (1, strUnchecked.Length - 2);
 						}
 						
