@@ -1051,8 +1051,7 @@ public class MPlayer : MData
 	}
 
 	/// <summary>
-	/// Removes every key starting with the given prefix, not only the used-markers, so any flag
-	/// named after that location is cleared too.
+	/// Removes every used-marker key for the given location; other flags are kept.
 	/// </summary>
 	public void MarkAllUnused(string strWaaid)
 	{
@@ -1060,9 +1059,8 @@ public class MPlayer : MData
 		List<string> toRemove = new List<string>();
 		foreach (string strKey in data.Keys)
 		{
-			// The test on the bare strWaaid already covers the prefixed form only when strWaaid
-			// itself starts with the prefix. Both tests are kept as written.
-			if (strKey.StartsWith(strWaaid) || strKey.StartsWith(waa))
+			// Only keys carrying the used-marker prefix for this location are removed.
+			if (strKey.StartsWith(waa))
 				toRemove.Add(strKey);
 		}
 		foreach (string key in toRemove)
