@@ -48,10 +48,12 @@ public class MeshShadowCaster : ShadowCaster {
 			return;
 		}
 		soi.tex = sourceMesh.material.mainTexture as Texture2D;
+		if (soi.tex == null) {
+			return;
+		}
 		var xfrm = sourceMesh.transform;
 		Vector2 size;
-		// UVs are scaled to texel coordinates of the main texture; a non-Texture2D material
-		// texture leaves tex null here.
+		// UVs are scaled to texel coordinates of the main texture.
 		size.x = soi.tex.width;
 		size.y = soi.tex.height;
 		var iPos = iShadow * 3;
