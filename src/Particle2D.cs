@@ -250,6 +250,12 @@ public class Particle2D : MonoBehaviour {
 		m_mesh.SetIndices(m_aiPos, MeshTopology.Quads, 0);
 	}
 
+	void OnDestroy() {
+		if (m_mesh != null) {
+			Destroy(m_mesh);
+		}
+	}
+
 	private void OnDrawGizmos() {
 		Gizmos.color = Color.grey;
 		DrawGizmo();
