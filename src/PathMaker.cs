@@ -529,6 +529,10 @@ public class PathMaker : MonoBehaviour
 
                 float mass0 = (iPos != 0) ? 0.5f : 0f;
                 float mass1 = (iPos != aryPosIn.Count - 2) ? 0.5f : 0f;
+                if (mass0 + mass1 <= 0f)
+                {
+                    continue;
+                }
 
                 pos0 += (Vector3)dir * mass0 / (mass0 + mass1);
                 pos1 -= (Vector3)dir * mass1 / (mass0 + mass1);
