@@ -365,9 +365,8 @@ public class PlayerAvatar : MonoBehaviour
 			m_tFaceCur += (double)time;
 			m_aryFt.RemoveAt(0);
 		}
-		// Once the queue is empty this passes null, which shows the default face rather than
-		// m_config.face.
-		SetFace((m_aryFt.Count <= 0) ? null : m_aryFt[0].face);
+		// Once the queue is empty this passes m_config.face, the same face as the never-queued path.
+		SetFace((m_aryFt.Count <= 0) ? m_config.face : m_aryFt[0].face);
 	}
 
 	private void SetFace(Sprite spr)
