@@ -287,6 +287,8 @@ public static class SavedGame
         {
             string strSuffixPrevious = "_previous_";
             string strPreviousFilename = strFilename + strSuffixPrevious;
+            if (File.Exists(strPreviousFilename) && !FTryDeleteFile(strPreviousFilename))
+                return false;
             try
             {
                 // Atomic: Actually replace the original stuff.
@@ -1002,9 +1004,9 @@ public static class SavedGame
 
         DateTime dtNow = DateTime.Now;
         // Slashes are replaced so the date does not create nested directories; colons from the
-        // time are left as they are.
+        // time are replaced too.
         string strTimeNow = dtNow.ToShortDateString() + "_" + dtNow.ToLongTimeString();
-        strTimeNow = strTimeNow.Replace('/', '-').Replace('\\', '-');
+        strTimeNow = strTimeNow.Replace('/', '-').Replace('\\', '-').Replace(':', '-');
         string strNewDirectory = strSaveDirectory + "/saves_" + strTimeNow;
 
         Directory.CreateDirectory( strNewDirectory );
