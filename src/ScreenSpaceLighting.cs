@@ -62,6 +62,9 @@ public class ScreenSpaceLighting : MonoBehaviour {
 
 		// Columns follow the aspect ratio; 10 rows on 1920x1080 gives ceil(17.78) = 18 columns.
 		int tilesX = Mathf.CeilToInt( (float)(tilesY * cam.pixelWidth) / (float)cam.pixelHeight);
+		if( m_aPos != null && m_aPos.Length != tilesX * tilesY * 4) {
+			Clear();
+		}
 
 		float radHalfVert = cam.fieldOfView * Mathf.Deg2Rad;
 		float zLocal = base.transform.localPosition.z;
