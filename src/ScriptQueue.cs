@@ -102,11 +102,14 @@ public class ScriptQueue : MonoBehaviour
 	/// </summary>
 	private QueueEntry QeEnsure(MEvalContext ectx)
 	{
-		foreach (QueueEntry qe in m_aryQe)
+		if (!m_fClearAfterUpdate)
 		{
-			if (qe.ectx == ectx)
+			foreach (QueueEntry qe in m_aryQe)
 			{
-				return qe;
+				if (qe.ectx == ectx)
+				{
+					return qe;
+				}
 			}
 		}
 
@@ -156,8 +159,8 @@ public class ScriptQueue : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Clearing during Update would break its index loop and the empty-queue indices, so it is
-	/// deferred until Update's finally.
+	/// Clearing m_aryQe during Update would break its index loop and the empty-queue indices, so it
+	/// is deferred until Update's finally.
 	/// </summary>
 	private void Clear()
 	{
@@ -165,6 +168,7 @@ public class ScriptQueue : MonoBehaviour
 		if (m_fUpdating)
 		{
 			m_fClearAfterUpdate = true;
+			m_aryQeAdd.Clear();
 			return;
 		}
 
@@ -264,7 +268,8 @@ public class ScriptQueue : MonoBehaviour
 				// Go in reverse so our indices our still valid for removal
 				for ( int i = anEmptyQueueIndices.Count - 1 ; i >= 0 ; --i )
 				{
-					m_aryQe.RemoveAt( anEmptyQueueIndices[i] );
+					if ( m_aryQe[anEmptyQueueIndices[i]].queueCmd.Count == 0 )
+						m_aryQe.RemoveAt( anEmptyQueueIndices[i] );
 				}
 			}
 		}
@@ -274,7 +279,10 @@ public class ScriptQueue : MonoBehaviour
 			m_fUpdating = false;
 
 			if (m_fClearAfterUpdate)
-				Clear();
+			{
+				m_fClearAfterUpdate = false;
+				m_aryQe.Clear();
+			}
 		}
 	}
 
