@@ -48,6 +48,7 @@ public class SoundPlayer : MonoBehaviour
 	List<AudioSource> m_aryAsrc;
 	List<AudioSource> m_aryAsrcRelease;
 	List<AudioSource> m_aryAsrcReleaseForceStop;
+	static readonly List<AudioSource> s_aryAsrcFinalized = new List<AudioSource>();
 
 	static string[] s_aStrRicochet =
 	{
@@ -313,6 +314,16 @@ public class SoundPlayer : MonoBehaviour
 		else if(reverb)
 		{
 			reverb.enabled = false;
+		}
+
+		lock(s_aryAsrcFinalized)
+		{
+			for(int i = 0; i < s_aryAsrcFinalized.Count; ++i)
+			{
+				ReleaseAsrc(s_aryAsrcFinalized[i]);
+			}
+
+			s_aryAsrcFinalized.Clear();
 		}
 
 		// Released sources are returned to the pool here, a frame after release, so a handle
@@ -982,12 +993,19 @@ public class SoundPlayer : MonoBehaviour
 		}
 
 		/// <summary>
-		/// The finalizer runs on the garbage collector's thread; Release then reaches into the
-		/// player from there.
+		/// The finalizer runs on the garbage collector's thread; it only queues the source, and
+		/// the player releases it on the main thread in LateUpdate.
 		/// </summary>
 		~SoundHandle()
 		{
-			Release();
+			if(!object.ReferenceEquals(m_asrc, null))
+			{
+				lock(s_aryAsrcFinalized)
+				{
+					s_aryAsrcFinalized.Add(m_asrc);
+				}
+				m_asrc = null;
+			}
 		}
 
 		public bool isUI
