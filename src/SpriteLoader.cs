@@ -126,7 +126,8 @@ public class SpriteLoader
 
         rectCrop.yMin = rectCrop.yMax - dyCrop;
 
-        return Sprite.Create(spr.texture, rectCrop, spr.pivot, spr.pixelsPerUnit, 0, SpriteMeshType.FullRect);
+        Vector2 vecPivot = spr.pivot - spr.textureRectOffset - new Vector2(0, rectCrop.yMin - spr.textureRect.yMin);
+        return Sprite.Create(spr.texture, rectCrop, new Vector2(vecPivot.x / rectCrop.width, vecPivot.y / rectCrop.height), spr.pixelsPerUnit, 0, SpriteMeshType.FullRect);
     }
 
     public static void Checkpoint()
