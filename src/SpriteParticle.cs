@@ -252,10 +252,18 @@ public class SpriteParticle : MonoBehaviour
 
 	private void LateUpdate()
 	{
-        // Clearing the pool here only drops the array; particle objects already created stay as
-        // children of this transform.
+        // Clearing the pool here drops the array and destroys the particle objects already
+        // created as children of this transform.
         if (!isRunning || maxParticles <= 0 || sprites == null || sprites.Length == 0)
 		{
+			if (m_aPart != null)
+			{
+				for (int i = 0; i < m_aPart.Length; i++)
+				{
+					if (m_aPart[i].gobj != null)
+						Destroy(m_aPart[i].gobj);
+				}
+			}
 			m_aPart = null;
 			m_cPart = 0;
 			return;
@@ -418,7 +426,7 @@ public class SpriteParticle : MonoBehaviour
 						}
                         else if (orientationFromVelocity)
                         {
-                            pt.rad = Mathf.Atan2(pt.v.y, pt.v.x);
+                            pt.rad = Mathf.Atan2(pt.v.y, pt.v.x) - Mathf.PI*0.5f;
                         }
 						else
 						{
