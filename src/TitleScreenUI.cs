@@ -320,7 +320,7 @@ public class TitleScreenUI : MonoBehaviour {
   int IxfmBestInDirection(int iXfmCur, Vector2 vecDir) {
     int cmb = m_aryXfmMenuButton.Count;
     if (cmb == 0) return iXfmCur;
-    if (iXfmCur < 0) return 0;
+    if (iXfmCur < 0 || iXfmCur >= cmb) return 0;
 
     var xfmCur = m_aryXfmMenuButton[iXfmCur];
     CharacterCreatorShootingGallery.MenuButton mb;
