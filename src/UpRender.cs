@@ -266,14 +266,12 @@ public class UpRender : MonoBehaviour
             // format, mip and AA settings.
             RenderTexture rt = (rts == 0 ? m_rt : m_rtWorld);
 
-            // Destroy/discard the current texture if we're changing resolutions.
+            // Destroy/discard the current texture before creating its replacement.
             if (rt != null)
             {
-                if (rt.width != m_wRender || rt.height != m_hRender)
-                {
-                    rt.Release();
-                    rt = null;
-                }
+                rt.Release();
+                Destroy(rt);
+                rt = null;
             }
 
             // Create the render texture with the desired width/height.
