@@ -290,7 +290,7 @@ public class WestOfLoathing : MonoBehaviour
 			// don't let if another state is playing
 			else if( !Controls.isPlayerInputDisabled ) {
 				// don't let us open the menu if we don't have a WAA to put them onto or we're loading up
-				if( Waa.instance == null || ( !Waa.instance.hidePlayer && !Waa.instance.isLoadingOrGoingToLoad ) ) {
+				if( Waa.instance != null && !Waa.instance.hidePlayer && !Waa.instance.isLoadingOrGoingToLoad ) {
 					// won't be able to open inventory, character sheet or map while an effect is FX (such as 2D screen shake). This is necessary due to the precision offsets due to 2d shake on UI elements
 					if( !FadeState.isFading && state_machine.HasState( "gameplay" ) && !Controls.ui.GetKeycode( KeyCode.LeftControl ) && !Controls.ui.GetKeycode( KeyCode.RightControl ) ) {
 						// open inventory
