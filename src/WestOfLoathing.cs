@@ -569,7 +569,7 @@ public class WestOfLoathing : MonoBehaviour
 		
 		// Outside gameplay, only the permaflags are saved.
 		if( !state_machine.HasState( "gameplay" ) ) {
-			// if we're not in gameplay, we should still save the permaflags (see issue 1298)
+			// if we're not in gameplay, we should still save the permaflags
 			SavedGame.SavePermaflags();
 			return;
 		}

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Slips that gave wrong results, each seen through the game's own classes (issue 23).
+// Slips that gave wrong results, each seen through the game's own classes.
 public class FaultTests
 {
     static Dictionary<string, string> Data(params string[] kv)
