@@ -117,13 +117,13 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 	{
 		// Uses a tilt of 12 when no level is loaded. The sign flips with the puppet so the
 		// mirrored sprite leans the same way.
-		float num = (!(Waa.instance != null)) ? 12f : Waa.instance.cameraTilt;
+		float degTilt = (!(Waa.instance != null)) ? 12f : Waa.instance.cameraTilt;
 		Transform transform;
 		if (m_puppet != null)
 		{
 			if (m_puppet.flipEnacted)
 			{
-				num = 0f - num;
+				degTilt = 0f - degTilt;
 			}
 			transform = m_puppet.transform;
 		}
@@ -132,7 +132,7 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 			transform = base.transform;
 		}
 		Vector3 eulerAngles = transform.eulerAngles;
-		eulerAngles.x = num;
+		eulerAngles.x = degTilt;
 		transform.eulerAngles = eulerAngles;
 	}
 
@@ -265,25 +265,25 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 			}
 		}
 		while (state != m_state);
-		Vector3 vector = Vector3.zero;
+		Vector3 dPos = Vector3.zero;
 		switch (m_state)
 		{
 		case State.Walk:
-			vector = m_deltaPosWalk;
+			dPos = m_deltaPosWalk;
 			break;
 		case State.PathWalk:
-			vector = m_deltaPosPathWalk;
+			dPos = m_deltaPosPathWalk;
 			break;
 		}
 		// Facing only changes on horizontal movement, so pure vertical steps keep the current
 		// facing.
 		if (m_puppet != null)
 		{
-			if (vector.x > 0f)
+			if (dPos.x > 0f)
 			{
 				m_puppet.flip = false;
 			}
-			else if (vector.x < 0f)
+			else if (dPos.x < 0f)
 			{
 				m_puppet.flip = true;
 			}
@@ -295,10 +295,10 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 		case State.Walk:
 		case State.PathFind:
 			// PathWalk follows a path already on the mesh, so only free movement is limited here.
-			vector = VecLimitZack(position, vector);
+			dPos = VecLimitZack(position, dPos);
 			break;
 		}
-		Vector3 vector2 = position + vector;
+		Vector3 posNew = position + dPos;
 		switch (m_state)
 		{
 		case State.Stand:
@@ -307,33 +307,33 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 		case State.PathWalk:
 			// Keeps the body inside z 0 to 384 with half its depth as margin. With playerSize.y 10
 			// that is 5 to 379.
-			if (vector2.z < playerSize.y * 0.5f)
+			if (posNew.z < playerSize.y * 0.5f)
 			{
-				vector2.z = playerSize.y * 0.5f;
+				posNew.z = playerSize.y * 0.5f;
 			}
-			else if (vector2.z > 384f - playerSize.y * 0.5f)
+			else if (posNew.z > 384f - playerSize.y * 0.5f)
 			{
-				vector2.z = 384f - playerSize.y * 0.5f;
+				posNew.z = 384f - playerSize.y * 0.5f;
 			}
 			if (Waa.instance != null && Waa.instance.isLoaded)
 			{
-				if (vector2.x < Waa.instance.leftEdge + playerSize.x * 0.5f)
+				if (posNew.x < Waa.instance.leftEdge + playerSize.x * 0.5f)
 				{
-					vector2.x = Waa.instance.leftEdge + playerSize.x * 0.5f;
+					posNew.x = Waa.instance.leftEdge + playerSize.x * 0.5f;
 				}
-				else if (vector2.x > Waa.instance.rightEdge - playerSize.x * 0.5f)
+				else if (posNew.x > Waa.instance.rightEdge - playerSize.x * 0.5f)
 				{
-					vector2.x = Waa.instance.rightEdge - playerSize.x * 0.5f;
+					posNew.x = Waa.instance.rightEdge - playerSize.x * 0.5f;
 				}
 			}
 			// The delta is recomputed after clamping, so the walk animation stops when pressing
 			// into a wall or edge.
-			vector = vector2 - position;
+			dPos = posNew - position;
 			break;
 		}
-		base.transform.position = vector2;
+		base.transform.position = posNew;
 		// The walk animation starts at a step longer than 0.1 units.
-		if (vector.sqrMagnitude > 0.01f)
+		if (dPos.sqrMagnitude > 0.01f)
 		{
 			bb.SetAnimatorBool("walk", true);
 		}
@@ -348,7 +348,7 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 				bb.SetAnimatorTrigger("jump");
 			}
 		}
-		UpdateAlways(bb, vector2);
+		UpdateAlways(bb, posNew);
 	}
 
 	public void UpdateInactive(BodyBuilder bb)
@@ -433,19 +433,19 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 			m_path = Pathing.instance.PathFind(base.transform.position, target, 2f);
 			if (m_path != null)
 			{
-				float num = 0f;
-				Vector3 vector = m_path.points[0];
+				float gPath = 0f;
+				Vector3 posPrev = m_path.points[0];
 				for (int i = 1; i < m_path.points.Length; i++)
 				{
-					Vector3 vector2 = m_path.points[i];
-					Vector3 vector3 = vector2 - vector;
+					Vector3 posNext = m_path.points[i];
+					Vector3 dPos = posNext - posPrev;
 					// Length is measured with z scaled by 1/verticalSpeedMultiplier, the same
 					// metric FGetPathWalkTarget uses, so distance walked and path length agree.
-					vector3.z *= playerSpeed / playerVerticalSpeed;
-					num += vector3.magnitude;
-					vector = vector2;
+					dPos.z *= playerSpeed / playerVerticalSpeed;
+					gPath += dPos.magnitude;
+					posPrev = posNext;
 				}
-				m_path.length = num;
+				m_path.length = gPath;
 			}
 			break;
 		}
@@ -498,10 +498,10 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 		}
 		if (m_elementMoveRequested == null)
 		{
-			Vector3 vector = base.transform.position - m_posMoveRequested;
-			vector.y = 0f;
+			Vector3 dPos = base.transform.position - m_posMoveRequested;
+			dPos.y = 0f;
 			// A plain point request counts as reached within 1 unit in x and z.
-			if (vector.magnitude < 1f)
+			if (dPos.magnitude < 1f)
 			{
 				m_fMoveRequested = false;
 			}
@@ -590,27 +590,27 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 		{
 			return false;
 		}
-		float num = speed * ClockState.Dt(ClockState.Clock.World);
+		float gStep = speed * ClockState.Dt(ClockState.Clock.World);
 		// Distance is capped at the path length, so the last step lands on the end point rather
 		// than past it.
-		m_gPathWalk = Mathf.Min(m_gPathWalk + num, m_path.length);
-		float num2 = m_gPathWalk;
-		Vector3 vector = m_path.points[0];
+		m_gPathWalk = Mathf.Min(m_gPathWalk + gStep, m_path.length);
+		float gRemaining = m_gPathWalk;
+		Vector3 posPrev = m_path.points[0];
 		Vector3 target = m_path.points[m_path.points.Length - 1];
 		for (int i = 1; i < m_path.points.Length; i++)
 		{
-			Vector3 vector2 = m_path.points[i];
-			Vector3 vector3 = vector2 - vector;
-			Vector3 vector4 = vector3;
-			vector4.z *= playerSpeed / playerVerticalSpeed;
-			float magnitude = vector4.magnitude;
-			if (num2 < magnitude)
+			Vector3 posNext = m_path.points[i];
+			Vector3 dPos = posNext - posPrev;
+			Vector3 dPosScaled = dPos;
+			dPosScaled.z *= playerSpeed / playerVerticalSpeed;
+			float magnitude = dPosScaled.magnitude;
+			if (gRemaining < magnitude)
 			{
-				target = vector + vector3 * (num2 / magnitude);
+				target = posPrev + dPos * (gRemaining / magnitude);
 				break;
 			}
-			num2 -= magnitude;
-			vector = vector2;
+			gRemaining -= magnitude;
+			posPrev = posNext;
 		}
 		Vector3 deltaPosPathWalk = target - base.transform.position;
 		// Movement stays on the ground plane, and the height from path points is dropped.
@@ -621,38 +621,38 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 
 	private bool FGetWalkTarget()
 	{
-		bool flag = false;
-		Vector3 vector = Vector3.zero;
+		bool fKeyDown = false;
+		Vector3 dPos = Vector3.zero;
 		if (Controls.player.GetKey(Key.Movement_Up))
 		{
-			flag = true;
-			vector.z += 1f;
+			fKeyDown = true;
+			dPos.z += 1f;
 		}
 		if (Controls.player.GetKey(Key.Movement_Down))
 		{
-			flag = true;
-			vector.z -= 1f;
+			fKeyDown = true;
+			dPos.z -= 1f;
 		}
 		if (Controls.player.GetKey(Key.Movement_Left))
 		{
-			flag = true;
-			vector.x -= 1f;
+			fKeyDown = true;
+			dPos.x -= 1f;
 		}
 		if (Controls.player.GetKey(Key.Movement_Right))
 		{
-			flag = true;
-			vector.x += 1f;
+			fKeyDown = true;
+			dPos.x += 1f;
 		}
-		if (!flag)
+		if (!fKeyDown)
 		{
 			return false;
 		}
 		// Diagonals are normalized first, then z is scaled, so vertical movement is
 		// verticalSpeedMultiplier times faster. With 2, pressing up moves 2 units in z per unit of
 		// horizontal speed.
-		vector = vector.normalized;
-		vector.z *= verticalSpeedMultiplier;
-		m_deltaPosWalk = vector * speed * ClockState.Dt(ClockState.Clock.World);
+		dPos = dPos.normalized;
+		dPos.z *= verticalSpeedMultiplier;
+		m_deltaPosWalk = dPos * speed * ClockState.Dt(ClockState.Clock.World);
 		return true;
 	}
 
@@ -661,17 +661,17 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 		// The step is enlarged tenfold to probe the mesh. The result is then clamped to one
 		// frame's speed in the same z-scaled metric. At speed 25 and dt 0.02 that is 0.5 units in
 		// x, or up to 1.0 in z.
-		Vector3 vector = dPos * 10f;
-		Vector3 vector2 = PathMesh.PosLimit(pos, vector) - pos;
-		if (vector2.magnitude < 0.0001f)
+		Vector3 dPosProbe = dPos * 10f;
+		Vector3 dPosLimited = PathMesh.PosLimit(pos, dPosProbe) - pos;
+		if (dPosLimited.magnitude < 0.0001f)
 		{
 			return Vector3.zero;
 		}
-		Vector3 vector3 = vector2;
-		vector3.z /= verticalSpeedMultiplier;
-		vector3 = Vector3.ClampMagnitude(vector3, speed * ClockState.Dt(ClockState.Clock.World));
-		vector3.z *= verticalSpeedMultiplier;
-		return vector3;
+		Vector3 dPosClamped = dPosLimited;
+		dPosClamped.z /= verticalSpeedMultiplier;
+		dPosClamped = Vector3.ClampMagnitude(dPosClamped, speed * ClockState.Dt(ClockState.Clock.World));
+		dPosClamped.z *= verticalSpeedMultiplier;
+		return dPosClamped;
 	}
 
 	private void OnDrawGizmos()
@@ -682,8 +682,7 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 
 	public void RequestMoveToElement(Element element)
 	{
-		Vector3 posMoveRequested = element.PosApproach(base.transform.position, Vector2.one);
-		m_posMoveRequested = posMoveRequested;
+		m_posMoveRequested = element.PosApproach(base.transform.position, Vector2.one);
 		m_elementMoveRequested = element;
 		m_fMoveRequested = true;
 	}
@@ -783,8 +782,8 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 			scriptContext.ForceExitScript();
 			return;
 		}
-		bool flag = scriptContext.type == ScriptType.Popup;
-		if (flag && Dialog.instance.isTriggered)
+		bool fPopup = scriptContext.type == ScriptType.Popup;
+		if (fPopup && Dialog.instance.isTriggered)
 		{
 			return;
 		}
@@ -792,7 +791,7 @@ public class PlayerController : MonoBehaviour, IBodyBuilderController
 		// stops there. Popups from other elements pass by without stopping the walk.
 		if (m_state == State.PathWalk)
 		{
-			if (!flag)
+			if (!fPopup)
 			{
 				if (e != m_elementPathFindTarget)
 				{
