@@ -206,19 +206,19 @@ public class PlayerAvatar : MonoBehaviour
 			result.rightHandSprite = null;
 			result.rightHandPrefab = null;
 			result.gender = Gender.Player;
-			MItem mItem = instance.ItemGetGear("hat");
-			if (mItem != null)
+			MItem mItemHat = instance.ItemGetGear("hat");
+			if (mItemHat != null)
 			{
-				string nameSprite = mItem.GetString("sprite");
+				string nameSprite = mItemHat.GetString("sprite");
 				result.hat = SpriteLoader.SpriteLocalForName(nameSprite);
 			}
-			MItem mItem2 = instance.ItemGetGear("weapon");
-			if (mItem2 != null)
+			MItem mItemWeapon = instance.ItemGetGear("weapon");
+			if (mItemWeapon != null)
 			{
-				string @string = mItem2.GetString("sprite");
-				if (@string != null)
+				string nameSpriteWeapon = mItemWeapon.GetString("sprite");
+				if (nameSpriteWeapon != null)
 				{
-					result.leftHandSprite = SpriteLoader.SpriteMeleeWeaponForName(@string);
+					result.leftHandSprite = SpriteLoader.SpriteMeleeWeaponForName(nameSpriteWeapon);
 				}
 			}
 			return result;
@@ -243,15 +243,15 @@ public class PlayerAvatar : MonoBehaviour
 		{
 			return result;
 		}
-		string @string = actor.GetString("hat");
-		if (@string != null)
+		string nameSpriteHat = actor.GetString("hat");
+		if (nameSpriteHat != null)
 		{
-			result.hat = SpriteLoader.SpriteForNameLocalFallback(@string);
+			result.hat = SpriteLoader.SpriteForNameLocalFallback(nameSpriteHat);
 		}
-		string string2 = actor.GetString("face");
-		if (string2 != null)
+		string nameSpriteFace = actor.GetString("face");
+		if (nameSpriteFace != null)
 		{
-			result.face = SpriteLoader.SpriteForNameLocalFallback(string2);
+			result.face = SpriteLoader.SpriteForNameLocalFallback(nameSpriteFace);
 		}
 		return result;
 	}
@@ -269,21 +269,21 @@ public class PlayerAvatar : MonoBehaviour
 		// Walks the children from the last one and takes the first that is not the hand renderer,
 		// so a prefab placed in the scene is adopted and later destroyed on a config change. This
 		// needs both hand parents and hand renderers assigned.
-		for (int num = leftHandParent.childCount - 1; num >= 0; num--)
+		for (int iChildLeft = leftHandParent.childCount - 1; iChildLeft >= 0; iChildLeft--)
 		{
-			Transform child = leftHandParent.GetChild(num);
-			if (!(child == leftHandRenderer.transform))
+			Transform xfmChildLeft = leftHandParent.GetChild(iChildLeft);
+			if (!(xfmChildLeft == leftHandRenderer.transform))
 			{
-				m_gobjLeftHand = child.gameObject;
+				m_gobjLeftHand = xfmChildLeft.gameObject;
 				break;
 			}
 		}
-		for (int num2 = rightHandParent.childCount - 1; num2 >= 0; num2--)
+		for (int iChildRight = rightHandParent.childCount - 1; iChildRight >= 0; iChildRight--)
 		{
-			Transform child2 = rightHandParent.GetChild(num2);
-			if (!(child2 == rightHandRenderer.transform))
+			Transform xfmChildRight = rightHandParent.GetChild(iChildRight);
+			if (!(xfmChildRight == rightHandRenderer.transform))
 			{
-				m_gobjRightHand = child2.gameObject;
+				m_gobjRightHand = xfmChildRight.gameObject;
 				break;
 			}
 		}
@@ -352,17 +352,17 @@ public class PlayerAvatar : MonoBehaviour
 			SetFace(m_config.face);
 			return;
 		}
-		double num = ClockState.T(ClockState.Clock.World);
+		double tNow = ClockState.T(ClockState.Clock.World);
 		// Several short entries can expire in one frame. Adding each entry's duration, rather than
 		// resetting to now, keeps the schedule from drifting.
 		while (m_aryFt.Count > 0)
 		{
 			float time = m_aryFt[0].time;
-			if (num - m_tFaceCur < (double)time)
+			if (tNow - m_tFaceCur < time)
 			{
 				break;
 			}
-			m_tFaceCur += (double)time;
+			m_tFaceCur += time;
 			m_aryFt.RemoveAt(0);
 		}
 		// Once the queue is empty this passes m_config.face, the same face as the never-queued path.
@@ -395,25 +395,25 @@ public class PlayerAvatar : MonoBehaviour
 		Gender gender = genderShow;
 		if (cowboyParts != null)
 		{
-			bool active = gender == Gender.Cowboy;
+			bool fCowboy = gender == Gender.Cowboy;
 			for (int i = 0; i < cowboyParts.Length; i++)
 			{
-				GameObject gameObject = cowboyParts[i];
-				if (gameObject != null)
+				GameObject gobjCowboyPart = cowboyParts[i];
+				if (gobjCowboyPart != null)
 				{
-					gameObject.SetActive(active);
+					gobjCowboyPart.SetActive(fCowboy);
 				}
 			}
 		}
 		if (cowgirlParts != null)
 		{
-			bool active2 = gender == Gender.Cowgirl;
+			bool fCowgirl = gender == Gender.Cowgirl;
 			for (int j = 0; j < cowgirlParts.Length; j++)
 			{
-				GameObject gameObject2 = cowgirlParts[j];
-				if (gameObject2 != null)
+				GameObject gobjCowgirlPart = cowgirlParts[j];
+				if (gobjCowgirlPart != null)
 				{
-					gameObject2.SetActive(active2);
+					gobjCowgirlPart.SetActive(fCowgirl);
 				}
 			}
 		}
