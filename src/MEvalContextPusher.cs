@@ -40,15 +40,6 @@ public class MEvalContextPusher : IDisposable
         }
     }
 
-    //  MEvalContextPusher - d e s t r u c t o r
-    //
-
-    ~MEvalContextPusher()
-    {
-        // The context stack is owned by the main thread, so the finalizer pops nothing.
-        context = null;
-    }
-
     //  MEvalContextPusher - i m p l e m e n t   I D i s p o s a b l e 
     //
 
