@@ -202,9 +202,9 @@ public class Dialog : MonoBehaviour {
 				if (a > 0f) {
 					a -= ClockState.Dt(ClockState.Clock.Dialog) / DIALOG_FADE_TIME;
 					m_cgroupFadeDialog.alpha = a;
-					if (a <= 0f) {
-						fShow = true;
-					}
+				}
+				if (a <= 0f) {
+					fShow = true;
 				}
 			} else {
 				fShow = true;

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using static TestGame;
@@ -30,6 +31,20 @@ public class ExploreTests
         Assert.Equal(1, MPlayer.instance.GetInt("town_deputy", 0));
         Assert.Equal(1, MPlayer.instance.CItem("town_badge"));
         Assert.Contains("You acquire an item: deputy badge", Lines(Dialog.instance));
+
+        // With the fade group a dialog prefab has, a pass that leaves no option closes the dialog before it has faded
+        // in; it still hides and gives back its control group.
+        Dialog.instance.ForceUntrigger();
+        Until(() => !Dialog.instance.gameObject.activeSelf);
+        var cgFade = Dialog.instance.gameObject.AddComponent<CanvasGroup>();
+        cgFade.alpha = 0f;
+        typeof(Dialog).GetField("m_cgroupFadeDialog", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Dialog.instance, cgFade);
+        int grp = ControlLegend.activeGroup;
+        ModelManager.Instance.Parse(@"{""scripts"":{""town_aside"":{""start"":[[""say"",""Howdy.""]]}}}");
+        new ScriptContext("town_aside", MPlayer.instance).Run();
+        Frames(1);
+        Assert.False(Dialog.instance.gameObject.activeSelf);
+        Assert.Equal(grp, ControlLegend.activeGroup);
         Assert.Empty(StandIn.exceptions);
     }
 
