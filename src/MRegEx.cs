@@ -59,12 +59,12 @@ public class MRegEx {
 		mTransition.nGroup = nGroup;
 		mTransition.idNextState = idNextState;
 
-		m_aryTransition.Add(mTransition);
-
 		// A transition added before any state goes to an implicitly created state 0.
 		if (m_aryState.Count == 0) {
 			AddState();
 		}
+
+		m_aryTransition.Add(mTransition);
 
 		State mState = m_aryState[m_aryState.Count - 1];
 		// Stored as an exclusive end index; State is a struct, so it must be written back into the

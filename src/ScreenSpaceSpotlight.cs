@@ -26,21 +26,22 @@ public class ScreenSpaceSpotlight : MonoBehaviour {
 		if( tesselation < 0) {
 			tesselation = 0;
 		}
-		// The mesh is rebuilt only when a shape input changes.
+		// The mesh is rebuilt only when a shape input changes, and on every frame until the world
+		// camera is there.
 		if( tesselation == m_tesselation && radiusX == m_sRadiusX && radiusY == m_sRadiusY && center == m_posCenter) {
 			return;
 		}
-		m_posCenter = center;
-		m_sRadiusX = radiusX;
-		m_sRadiusY = radiusY;
-		m_tesselation = tesselation;
-
 		m_mesh.Clear();
 
 		Camera cam = UpRender.worldCamera;
 		if( cam == null) {
 			return;
 		}
+
+		m_posCenter = center;
+		m_sRadiusX = radiusX;
+		m_sRadiusY = radiusY;
+		m_tesselation = tesselation;
 
 		// Four screen corners first, then tesselation+1 ellipse points per quarter; tesselation 1
 		// gives 12 vertices.

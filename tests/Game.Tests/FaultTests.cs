@@ -98,6 +98,27 @@ public class FaultTests
     }
 
     [Fact]
+    public void ATransitionAddedBeforeAnyStateBelongsToState0()
+    {
+        var mre = new MRegEx();
+        mre.AddTransition('a', MRegEx.NO_GROUP, MRegEx.ID_SUCCEED);
+        Assert.True(mre.FTryMatch("a", (ch, nGroup) => { }));
+    }
+
+    [Fact]
+    public void SpotlightIsBuiltOnceTheWorldCameraIsThere()
+    {
+        TestGame.Boot();
+        var go = new GameObject("spot", typeof(MeshFilter), typeof(ScreenSpaceSpotlight));
+        go.GetComponent<ScreenSpaceSpotlight>().radiusX = 0.2f;
+        StandIn.Frame();
+        Assert.Null(UpRender.worldCamera);
+        TestGame.Until(TestGame.AtTitle, 300);
+        StandIn.Frame();
+        Assert.Equal(12, go.GetComponent<MeshFilter>().mesh.vertices.Length);
+    }
+
+    [Fact]
     public void ResetNightmodeArgumentOutlastsTheSavedPermaflags()
     {
         StandIn.Reset();
